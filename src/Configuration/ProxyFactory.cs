@@ -1,0 +1,139 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Reflection;
+using Castle.DynamicProxy;
+using Fenbeno.Connectors.Base.Logging;
+
+namespace Fenbeno.Connectors.RestConnector.Configuration
+{
+    /// <summary>
+    /// Holds one process-wide proxy generator whose module scope can reuse proxy types saved in the
+    /// AppDomain's dynamic directory.
+    /// </summary>
+    public class ProxyFactory
+    {
+        private const string weakAssemblyName = "Config.Proxies";
+
+        private const string weakModulePath = "Config.Proxies.dll";
+
+        internal static IInterceptor Interceptor { get; set; } = new ConfigInterceptor();
+
+        public static T CreateClassProxyWithTarget<T>(T instance) where T : class
+        {
+            // The selector limits the interceptor to string, string list and string dictionary
+            // getters; every other member goes straight to the target.
+            var opts = new ProxyGenerationOptions {Selector = new InterceptorSelector()};
+            return proxyGenerator.CreateClassProxyWithTarget(instance, opts, Interceptor);
+        }
+
+        private ProxyFactory()
+        {
+            // Without a dynamic directory, the weak module path is relative to the current
+            // directory.
+            var temporaryDir = AppDomain.CurrentDomain.DynamicDirectory;
+            var dynAssemblyPath = !string.IsNullOrWhiteSpace(temporaryDir)
+                ? Path.Combine(temporaryDir, weakModulePath)
+                : weakModulePath;
+
+            // Saving the physical assembly and disabling signing let generated types go to the
+            // weak module file, named above.
+            scope = new ModuleScope(true, true,
+                ModuleScope.DEFAULT_ASSEMBLY_NAME, ModuleScope.DEFAULT_FILE_NAME,
+                weakAssemblyName, dynAssemblyPath);
+        }
+
+        private static ProxyGenerator CreateProxyGenerator()
+        {
+            ProxyFactory factory = new ProxyFactory();
+            return factory.BuildProxyGenerator();
+        }
+
+        private ProxyGenerator BuildProxyGenerator()
+        {
+            // Saved types are loaded into the scope before any proxy is generated, so matching
+            // types found there need not be built again.
+            LoadAssemblyIntoCache();
+            var generator = new ProxyGenerator(new DefaultProxyBuilder(scope));
+            CreateAddDomainUnloadHook();
+            return generator;
+        }
+
+        /// <summary>
+        /// A missing directory or file simply skips the cache, and the generator then builds types
+        /// afresh.
+        /// </summary>
+        private void LoadAssemblyIntoCache()
+        {
+            var temporaryDir = AppDomain.CurrentDomain.DynamicDirectory;
+
+            if (string.IsNullOrWhiteSpace(temporaryDir) || !Directory.Exists(temporaryDir))
+                return;
+
+            var path = Path.Combine(temporaryDir, weakModulePath);
+
+            if (!File.Exists(path))
+                return;
+
+            var assemblyRef = Assembly.LoadFrom(path);
+
+            if (assemblyRef == null) return;
+
+            scope.LoadAssemblyIntoCache(assemblyRef);
+        }
+
+        private void CreateAddDomainUnloadHook()
+        {
+            // Only makes sure the dynamic directory exists. Failures are logged and swallowed, so
+            // unloading carries on.
+            AppDomain.CurrentDomain.DomainUnload += (sender, eventArgs) =>
+                                                    {
+                                                        var dynamicDir = AppDomain.CurrentDomain.DynamicDirectory;
+
+                                                        if (dynamicDir == null) return;
+
+                                                        try
+                                                        {
+                                                            if (!Directory.Exists(dynamicDir))
+                                                                Directory.CreateDirectory(dynamicDir);
+                                                        }
+                                                        catch (Exception e)
+                                                        {
+                                                            log.Warn("Could not save generated assembly.");
+                                                            log.Warn(e);
+                                                        }
+                                                    };
+        }
+
+        private static bool OnlySomeProps(MethodInfo methodInfo)
+        {
+            return methodInfo.IsSpecialName &&
+                   methodInfo.Name.StartsWith("get_", StringComparison.Ordinal) &&
+                   (methodInfo.ReturnType == typeof(string) || // Is string
+                    ReflectionUtils.IsSubClass(methodInfo.ReturnType, typeof(IDictionary<string, string>)) || // Is a subclass of IDictionary<string, string>
+                    ReflectionUtils.IsSubClass(methodInfo.ReturnType, typeof(IList<string>))); // Is a subclass of IList<string>
+        }
+
+        [Serializable]
+        private class InterceptorSelector : IInterceptorSelector
+        {
+            #region IInterceptorSelector Members
+            public IInterceptor[] SelectInterceptors(Type type, MethodInfo method, IInterceptor[] interceptors)
+            {
+                return OnlySomeProps(method) ? interceptors : new IInterceptor[] {};
+            }
+            #endregion
+        }
+
+        /// <summary>
+        /// Static fields initialize in textual order, so log is ready before proxyGenerator is
+        /// built below.
+        /// </summary>
+        private static readonly IConnectorLog log =
+            ConnectorLogManager.GetLogger(typeof(ProxyFactory).FullName);
+
+        private static readonly ProxyGenerator proxyGenerator = CreateProxyGenerator();
+
+        private readonly ModuleScope scope;
+    }
+}

@@ -1,0 +1,303 @@
+using System;
+using System.Data;
+using System.Data.Common;
+using System.Data.Odbc;
+
+using Polly;
+using Polly.Fallback;
+using Polly.Retry;
+
+using Fenbeno.Connectors.Base.Logging;
+using Fenbeno.Connectors.RestConnector.Configuration;
+
+namespace Fenbeno.Connectors.RestConnector
+{
+    public sealed partial class MongodbRestDataReader : IDataReader
+    {
+        private IDataReader innnerDataReader;
+        private readonly MongodbAdapter mongodbAdapter;
+        private readonly string tableName;
+        private IDbCommand command;
+        private readonly DbConnection connection;
+        private readonly string sqlText;
+        private readonly int queryTimeout;
+        private readonly Base.Query query;
+        private int readcount;
+
+        public MongodbRestDataReader(DbConnection connection, string sql, Base.Query query, MongodbAdapter mongodb)
+        {
+            this.mongodbAdapter = mongodb;
+            // The collection name is the schema when one is set, otherwise the table; GetLastId
+            // and the fetch calls all key on this value.
+            tableName = string.IsNullOrWhiteSpace(query.Schema) ? query.Table : query.Schema;
+            sqlText = sql;
+            this.connection = connection;
+            // The timeout is taken once from the current execution context at construction, so
+            // later changes to the context do not affect this reader.
+            this.queryTimeout = RestExecutionContext.Current.QueryTimeout;
+            this.query = query;
+            // The first command has no _id condition, so it reads everything already staged for
+            // the table.
+            CreateCommand(sql, null);
+        }
+
+        /// <summary>
+        /// Returns the query unchanged when there is no last id; otherwise it keeps only rows whose
+        /// _id sorts after it. Doubling single quotes keeps an id such as o'b inside the quoted
+        /// literal as 'o''b'.
+        /// </summary>
+        private string AdjustSql(string sql, string lastId)
+        {
+            if (lastId == null)
+            {
+                return sql;
+            }
+
+            var escapedLastId = lastId.Replace("'", "''");
+
+            // A custom SQL expression is wrapped as a subquery so the _id filter applies to its
+            // result; appending a plain where clause could clash with a where the expression
+            // already has.
+            if (!string.IsNullOrWhiteSpace(query.SqlExpression))
+            {
+                return string.Format("select x.* from ( {0} ) x where x._id > '{1}'", sql, escapedLastId);
+            }
+
+            return string.Format("{0} where _id > '{1}'", sql, escapedLastId);
+        }
+
+        /// <summary>
+        /// FetchData should be called to ensure that the mongodb contains the data.
+        /// Of the last one is not fetched then we need to ensure that the last Id is not used for download files if that table is not fetched.
+        /// </summary>
+        private string GetLastId()
+        {
+            // The maximum id is lower-cased before it goes into the _id > '...' comparison.
+            return mongodbAdapter.Mongodb.GetMaxId(tableName)?.ToLower();
+        }
+
+        public int Depth => innnerDataReader.Depth;
+
+        public bool IsClosed { get; private set; }
+
+        public int RecordsAffected => innnerDataReader.RecordsAffected;
+
+        public void Dispose()
+        {
+            // Only the last inner reader and command are disposed here; earlier ones are replaced
+            // inside CreateCommand.
+            innnerDataReader.Dispose();
+            command?.Dispose();
+            IsClosed = true;
+        }
+
+        public string GetName(int i)
+        {
+            return innnerDataReader.GetName(i);
+        }
+
+        public string GetDataTypeName(int i)
+        {
+            return innnerDataReader.GetDataTypeName(i);
+        }
+
+        public Type GetFieldType(int i)
+        {
+            return innnerDataReader.GetFieldType(i);
+        }
+
+        public object GetValue(int i)
+        {
+            return innnerDataReader.GetValue(i);
+        }
+
+        public int GetValues(object[] values)
+        {
+            return innnerDataReader.GetValues(values);
+        }
+
+        public int GetOrdinal(string name)
+        {
+            return innnerDataReader.GetOrdinal(name);
+        }
+
+        public bool GetBoolean(int i)
+        {
+            return innnerDataReader.GetBoolean(i);
+        }
+
+        public byte GetByte(int i)
+        {
+            return innnerDataReader.GetByte(i);
+        }
+
+        public long GetBytes(int i, long fieldOffset, byte[] buffer, int bufferoffset, int length)
+        {
+            return innnerDataReader.GetBytes(i, fieldOffset, buffer, bufferoffset, length);
+        }
+
+        public char GetChar(int i)
+        {
+            return innnerDataReader.GetChar(i);
+        }
+
+        public long GetChars(int i, long fieldoffset, char[] buffer, int bufferoffset, int length)
+        {
+            return innnerDataReader.GetChars(i, fieldoffset, buffer, bufferoffset, length);
+        }
+
+        public Guid GetGuid(int i)
+        {
+            return innnerDataReader.GetGuid(i);
+        }
+
+        public short GetInt16(int i)
+        {
+            return innnerDataReader.GetInt16(i);
+        }
+
+        public int GetInt32(int i)
+        {
+            return innnerDataReader.GetInt32(i);
+        }
+
+        public long GetInt64(int i)
+        {
+            return innnerDataReader.GetInt64(i);
+        }
+
+        public float GetFloat(int i)
+        {
+            return innnerDataReader.GetFloat(i);
+        }
+
+        public double GetDouble(int i)
+        {
+            return innnerDataReader.GetDouble(i);
+        }
+
+        public string GetString(int i)
+        {
+            return innnerDataReader.GetString(i);
+        }
+
+        public decimal GetDecimal(int i)
+        {
+            return innnerDataReader.GetDecimal(i);
+        }
+
+        public DateTime GetDateTime(int i)
+        {
+            return innnerDataReader.GetDateTime(i);
+        }
+
+        public IDataReader GetData(int i)
+        {
+            return innnerDataReader.GetData(i);
+        }
+
+        public bool IsDBNull(int i)
+        {
+            return innnerDataReader.IsDBNull(i);
+        }
+
+        public int FieldCount => innnerDataReader.FieldCount;
+
+        object IDataRecord.this[int i] => innnerDataReader[i];
+
+        object IDataRecord.this[string name] => innnerDataReader[name];
+
+        public void Close()
+        {
+            innnerDataReader.Close();
+        }
+
+        public DataTable GetSchemaTable()
+        {
+            return innnerDataReader.GetSchemaTable();
+        }
+
+        public bool NextResult()
+        {
+            return innnerDataReader.NextResult();
+        }
+
+        /// <summary>
+        /// First time we just create command to run
+        /// Than try to read from mongo
+        /// If no data moved then fetch another chunk of data into mongo
+        /// </summary>
+        public bool Read()
+        {
+            // Rows already staged are served first; only when the current reader runs dry is
+            // another chunk pulled from the source.
+            if (innnerDataReader.Read())
+            {
+                readcount++;
+                return true;
+            }
+
+            var res = FetchMoreData();
+            if (res)
+            {
+                readcount++;
+            }
+
+            return res;
+        }
+
+        /// <summary>
+        /// Fetch more rows from datasource and write them to mongodb
+        /// Than create a new command to create SQL with condition by _id of the records left to read
+        /// Try to read from new reader. If no rows
+        /// fetch more rows from data source
+        /// </summary>
+        private bool FetchMoreData()
+        {
+            // A build context that already marks the table as fully fetched means no more data can
+            // arrive, so reading ends.
+            var buildContext = RestExecutionContext.Current.BuildContext;
+            if (buildContext?.IsTableFetched == true)
+            {
+                return false;
+            }
+
+            bool cont;
+            bool readRes;
+            do
+            {
+                string lastId;
+                // With a build context, rows from earlier chunks stay staged and the new reader
+                // starts after the highest stored _id.
+                if (buildContext != null)
+                {
+                    //Might not be real lastID, but mongodb MaxId only.
+                    lastId = GetLastId();
+                }
+                else
+                {
+                    // Without a build context the collection is emptied before each chunk, so the
+                    // new reader needs no _id condition.
+                    mongodbAdapter.CleanTable(tableName);
+                    lastId = null;
+                }
+
+                // Blocks on the asynchronous fetch; one chunk of FetchSize rows is requested
+                // because rowCount is zero.
+                var fetchRes = mongodbAdapter.FetchActionData(tableName, 0).Result;
+
+                // createResult is true when CreateCommand reports failure.
+                var createResult = !CreateCommand(sqlText, lastId);
+
+                readRes = innnerDataReader.Read();
+                // The loop repeats only while the source still returns true and either the command
+                // could not be created or the new reader had no row, so an exhausted source ends
+                // it even with nothing read.
+                cont = fetchRes && (createResult || !readRes);
+            } while (cont);
+
+            return readRes;
+        }
+
+    }
+}
