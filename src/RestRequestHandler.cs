@@ -12,6 +12,7 @@ namespace Fenbeno.Connectors.RestConnector
     using Newtonsoft.Json.Linq;
     using Polly;
     using Diagnostics;
+    using Core;
     using Fenbeno.Connectors.Base.Diagnostics;
     using Fenbeno.Connectors.Base.Logging;
     using Fenbeno.Connectors.RestConnector.Configuration;
@@ -35,7 +36,7 @@ namespace Fenbeno.Connectors.RestConnector
         private Policy<bool> retryPolicy;
         private bool policyContinueOnError;
      
-        private IAsyncEnumerator<bool> executeActionEnumeratorAsync;
+        private System.Collections.Async.IAsyncEnumerator<bool> executeActionEnumeratorAsync;
         private int totalCount;
 
         #endregion
@@ -102,7 +103,7 @@ namespace Fenbeno.Connectors.RestConnector
             }
         }
 
-        private IAsyncEnumerator<bool> EnumActionAsync(int numOfDocs)
+        private System.Collections.Async.IAsyncEnumerator<bool> EnumActionAsync(int numOfDocs)
         {
             return new AsyncEnumerator<bool>(async yield =>
             {
@@ -745,30 +746,30 @@ namespace Fenbeno.Connectors.RestConnector
         
         private static BsonDocument ParseCsvResponse(bool hasHeader, string content)
         {
-            var configuration = new CsvHelper.Configuration.CsvConfiguration { HasHeaderRecord = hasHeader };
+            var configuration = new CsvHelper.Configuration.CsvConfiguration(System.Globalization.CultureInfo.InvariantCulture) { HasHeaderRecord = hasHeader };
             var resultArray = new BsonArray();
 
             using (var csv = new CsvReader(new System.IO.StringReader(content), configuration))
             {
                 string[] headers;
                 // header of generated iteam are colx, where x defines ordinal number of value
-                if (csv.ReadHeader())
+                if (hasHeader && csv.Read() && csv.ReadHeader())
                 {
-                    headers = csv.FieldHeaders;
+                    headers = csv.HeaderRecord;
                 }
                 else
                 {
                     // read first row to detect how many columns we have
                     if (csv.Read())
                     {
-                        var length = csv.CurrentRecord.Length;
+                        var length = csv.Parser.Record.Length;
 
                         headers = new string[length];
                         var calculatedRecord = new System.Collections.Generic.Dictionary<string, string>();
                         for (var i = 0; i < length; i++)
                         {
                             headers[i] = $"col{i}";
-                            calculatedRecord[headers[i]] = csv.CurrentRecord[i];
+                            calculatedRecord[headers[i]] = csv.Parser.Record[i];
                         }
                         var firstRecord = new BsonDocument(calculatedRecord);
 
@@ -788,9 +789,9 @@ namespace Fenbeno.Connectors.RestConnector
                     var record = new System.Collections.Generic.Dictionary<string, string>();
                     // Later rows are mapped by position onto the headers, so a row with more
                     // fields than headers throws IndexOutOfRangeException.
-                    for (var i = 0; i < csv.CurrentRecord.Length; i++)
+                    for (var i = 0; i < csv.Parser.Record.Length; i++)
                     {
-                        record[headers[i]] = csv.CurrentRecord[i];
+                        record[headers[i]] = csv.Parser.Record[i];
                     }
 
                     var doc = new BsonDocument(record);

@@ -28,7 +28,7 @@ namespace Fenbeno.Connectors.RestConnector.Configuration
             var c = new DefaultRequestConfig
             {
                 Method = options.HasFlag(OverrideOptions.Method) ? self.Method : parent.Method,
-                Base = options.HasFlag(Base) && !string.IsNullOrWhiteSpace(self.Base) ? self.Base : parent.Base,
+                Base = options.HasFlag(OverrideOptions.Base) && !string.IsNullOrWhiteSpace(self.Base) ? self.Base : parent.Base,
                 Path = options.HasFlag(Path) ? self.Path : parent.Path,
                 PathParameters = options.HasFlag(Path) ? self.PathParameters : parent.PathParameters,
                 DataPath = options.HasFlag(DataPath) ? self.DataPath : parent.DataPath,

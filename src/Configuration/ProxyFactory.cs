@@ -51,8 +51,8 @@ namespace Fenbeno.Connectors.RestConnector.Configuration
 
         private ProxyGenerator BuildProxyGenerator()
         {
-            // Saved types are loaded into the scope before any proxy is generated, so matching
-            // types found there need not be built again.
+            // Castle's .NET build cannot load saved types into the scope, so proxy types are
+            // always built afresh.
             LoadAssemblyIntoCache();
             var generator = new ProxyGenerator(new DefaultProxyBuilder(scope));
             CreateAddDomainUnloadHook();
@@ -60,8 +60,7 @@ namespace Fenbeno.Connectors.RestConnector.Configuration
         }
 
         /// <summary>
-        /// A missing directory or file simply skips the cache, and the generator then builds types
-        /// afresh.
+        /// Only loads the saved assembly: Castle's .NET build has no cache to load it into.
         /// </summary>
         private void LoadAssemblyIntoCache()
         {
@@ -78,8 +77,6 @@ namespace Fenbeno.Connectors.RestConnector.Configuration
             var assemblyRef = Assembly.LoadFrom(path);
 
             if (assemblyRef == null) return;
-
-            scope.LoadAssemblyIntoCache(assemblyRef);
         }
 
         private void CreateAddDomainUnloadHook()

@@ -44,8 +44,8 @@ namespace Fenbeno.Connectors.RestConnector.RestSharpImpl
 
         public HttpResponseStatus ResponseStatus
         {
-            get => restResponse.ResponseStatus;
-            set => restResponse.ResponseStatus = value;
+            get => (HttpResponseStatus)restResponse.ResponseStatus;
+            set => restResponse.ResponseStatus = (RestSharp.ResponseStatus)value;
         }
 
         public string ErrorMessage

@@ -70,7 +70,7 @@ namespace Fenbeno.Connectors.RestConnector.Transform
 
 			// Caps the child request at the context's document limit, or leaves it unbounded when
 			// there is no context.
-			await restRequestHandler.ExecuteActionAsync(RestExecutionContext.Current?.MaxDocs ?? int.MaxValue);
+			await restRequestHandler.ExecuteActionAsync(RestExecutionContext.Current?.MaxDocs ?? int.MaxValue, default);
 			return token;
 		}
 

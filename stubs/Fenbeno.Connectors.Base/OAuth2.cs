@@ -1,0 +1,61 @@
+// Stand-in for the data-import host's SDK OAuth2 part. The sign-in service is not rebuilt: the
+// client keeps the tokens it is given and hands out the access token; it never refreshes.
+using System;
+using System.IO;
+using Newtonsoft.Json;
+
+namespace Fenbeno.Connectors.Base.OAuth2
+{
+    /// <summary>
+    /// The OAuth2 file named by the connector's settings.
+    /// </summary>
+    public class OAuth2Config
+    {
+        public string ClientId { get; set; }
+        public string ClientSecret { get; set; }
+        public string TokenUrl { get; set; }
+    }
+
+    public abstract class OAuth2Client
+    {
+        public string ClientId { get; protected set; }
+        public string ClientSecret { get; protected set; }
+        public string AccessToken { get; protected set; }
+        public string RefreshToken { get; protected set; }
+        public DateTime ExpireAt { get; protected set; }
+    }
+
+    public class RestOAuth2Client : OAuth2Client
+    {
+        public RestOAuth2Client(string clientId, string clientSecret, string accessToken, string refreshToken, DateTime expireAt)
+        {
+            ClientId = clientId;
+            ClientSecret = clientSecret;
+            AccessToken = accessToken;
+            RefreshToken = refreshToken;
+            ExpireAt = expireAt;
+        }
+    }
+
+    public static class OAuth2ClientBuilder
+    {
+        public static OAuth2Config Parse(string path)
+        {
+            return JsonConvert.DeserializeObject<OAuth2Config>(File.ReadAllText(path)) ?? new OAuth2Config();
+        }
+
+        /// <summary>
+        /// A builder that takes the client id and secret which the OAuth2 file lacks.
+        /// </summary>
+        public static Func<string, string, OAuth2Client> GetOAuth2ClientBuilder(string path, string accessToken, string refreshToken, DateTime expireAt)
+        {
+            Parse(path);
+            return (clientId, clientSecret) => new RestOAuth2Client(clientId, clientSecret, accessToken, refreshToken, expireAt);
+        }
+
+        public static OAuth2Client CreateOAuth2Client(OAuth2Config config, string accessToken, string refreshToken, DateTime expireAt)
+        {
+            return new RestOAuth2Client(config.ClientId, config.ClientSecret, accessToken, refreshToken, expireAt);
+        }
+    }
+}
