@@ -1,5 +1,8 @@
+using System;
 using System.IO;
+using System.Linq;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Serialization;
 using Fenbeno.Connectors.RestConnector.Configuration;
 
 namespace Fenbeno.Connectors.RestConnector
@@ -23,7 +26,7 @@ namespace Fenbeno.Connectors.RestConnector
         {
             ReflectionContractResolver.TrySetDynamicGeneration(dynamicCodeGeneration);
             RawText = File.ReadAllText(path);
-            var config = JsonConvert.DeserializeObject<RestConfig>(RawText);
+            var config = JsonConvert.DeserializeObject<RestConfig>(RawText, new JsonSerializerSettings { ContractResolver = new DefaultValuesResolver() });
 
             foreach (var table in config.Tables ?? new ActionConfig[0])
             {
@@ -60,6 +63,31 @@ namespace Fenbeno.Connectors.RestConnector
             foreach (var linkedTable in transformation.LinkedTables ?? new LinkedTable[0])
             {
                 linkedTable.ConfigPath = $"{path}.Transformation.LinkedTables.{linkedTable.Name}";
+            }
+        }
+
+        /// <summary>
+        /// Every object starts with the values of its DefaultValue attributes, so a property that
+        /// the file leaves out, or sets to its default (which Json.NET then skips), has that value.
+        /// </summary>
+        private sealed class DefaultValuesResolver : DefaultContractResolver
+        {
+            protected override JsonObjectContract CreateObjectContract(Type objectType)
+            {
+                var contract = base.CreateObjectContract(objectType);
+                var create = contract.DefaultCreator;
+                var defaults = contract.Properties.Where(p => p.DefaultValue != null && p.Writable).ToList();
+                if (create != null && defaults.Count > 0)
+                {
+                    contract.DefaultCreator = () =>
+                    {
+                        var instance = create();
+                        defaults.ForEach(p => p.ValueProvider.SetValue(instance, p.DefaultValue));
+                        return instance;
+                    };
+                }
+
+                return contract;
             }
         }
 

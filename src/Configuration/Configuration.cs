@@ -303,7 +303,7 @@ namespace Fenbeno.Connectors.RestConnector.Configuration
         public virtual string Cookies { get; set; }
 
         /// <summary>
-        /// Ignore means a missing Timeout stays at the CLR default of 0, not -1. The attribute only
+        /// A missing Timeout is -1, populated by ConfigParser from the attribute; Ignore only
         /// suppresses writing -1 on serialization.
         /// </summary>
         [JsonProperty(DefaultValueHandling = Ignore)]
@@ -381,8 +381,7 @@ namespace Fenbeno.Connectors.RestConnector.Configuration
         public virtual string Name { get; set; }
 
         /// <summary>
-        /// As with Timeout, a missing Public deserializes to false. The true default only affects
-        /// serialization unless something else populates it.
+        /// As with Timeout, a missing Public is true, populated by ConfigParser from the attribute.
         /// </summary>
         [JsonProperty(DefaultValueHandling = Ignore)]
         [DefaultValue(true)]
@@ -543,8 +542,8 @@ namespace Fenbeno.Connectors.RestConnector.Configuration
     }
 
     /// <summary>
-    /// The defaults of 3 retries, delay 10, factor 2 and continue-on-error apply only when written,
-    /// not on deserialization, because of DefaultValueHandling Ignore.
+    /// The defaults of 3 retries, delay 10, factor 2 and continue-on-error are populated by
+    /// ConfigParser when the file leaves them out.
     /// </summary>
     [JsonObject]
     public class RetryConfig
@@ -597,8 +596,7 @@ namespace Fenbeno.Connectors.RestConnector.Configuration
         public virtual int FetchSize { get; set; }
 
         /// <summary>
-        /// A missing StringColumnLength deserializes to 0. The 255 default only suppresses that
-        /// value on output.
+        /// A missing StringColumnLength is 255, populated by ConfigParser from the attribute.
         /// </summary>
         [JsonProperty(PropertyName = "StringColumnLength", DefaultValueHandling = Ignore)]
         [DefaultValue(255)]
