@@ -317,8 +317,8 @@ namespace Fenbeno.Connectors.RestConnector
         }
 
         /// <summary>
-        /// A page counter per paging config and name: the first read gives PagingConfig.FirstPage
-        /// (0 when unset), each later read moves it by offset.
+        /// A page counter per paging config and name: it starts at PagingConfig.FirstPage (0 when
+        /// unset) and each read moves it by offset and gives the new value.
         /// </summary>
         private BsonValue NextPage(string name, int offset, object target)
         {
@@ -326,9 +326,7 @@ namespace Fenbeno.Connectors.RestConnector
             var owner = pagingConfig?.ConfigPath ?? (target as IDefaultSection)?.ConfigPath;
             var first = int.TryParse(pagingConfig?.FirstPage, NumberStyles.Integer, CultureInfo.InvariantCulture, out var firstPage) ? firstPage : 0;
 
-            var page = 0;
-            pageCounters.AddOrUpdate($"{owner}|{name}", _ => page = first, (_, previous) => page = previous + offset);
-            return page;
+            return pageCounters.AddOrUpdate($"{owner}|{name}", _ => first + offset, (_, previous) => previous + offset);
         }
 
         private static object GetConfigValue(object current, IEnumerable<string> path)

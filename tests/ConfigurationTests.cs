@@ -67,12 +67,13 @@ namespace RestConnector.Tests
             RestExecutionContext.InitContext(parser, null, null, null, null);
             var orders = parser.RestConfig.Tables[0];
 
-            Assert.Equal("5", orders.QueryParameters["page"]);
-            Assert.Equal("6", orders.QueryParameters["page"]);
-            Assert.Equal("8", orders.PagingConfig.QueryParameters["page"]);
+            Assert.Equal("7", orders.PagingConfig.QueryParameters["page"]);
+            Assert.Equal("9", orders.PagingConfig.QueryParameters["page"]);
+            // The action's own counter for its paging config is the same one.
+            Assert.Equal("10", orders.QueryParameters["page"]);
 
             RestExecutionContext.Current.ResetPageCounter(orders.PagingConfig);
-            Assert.Equal("5", orders.PagingConfig.QueryParameters["page"]);
+            Assert.Equal("7", orders.PagingConfig.QueryParameters["page"]);
         }
 
         [Fact]
