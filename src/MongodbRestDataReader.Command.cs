@@ -17,7 +17,7 @@ namespace Fenbeno.Connectors.RestConnector
         /// </summary>
         private bool CreateCommand(string sql, string lastId)
         {
-            var retry = Policy<bool>.Handle<OdbcException>().Retry(2, (result, attempt) => log.Warn($"CreateCommand: attempt {attempt} failed: {result.Exception.Message}"));
+            var retry = Policy<bool>.Handle<OdbcException>().Retry(2, (result, attempt) => log.Debug($"CreateCommand: attempt {attempt} failed: {result.Exception.Message}"));
             var fallback = Policy<bool>.Handle<OdbcException>(ex => innnerDataReader != null).Fallback(false);
 
             return fallback.Wrap(retry).Execute(() =>

@@ -277,8 +277,10 @@ namespace Fenbeno.Connectors.RestConnector
                 else
                 {
                     // Without a build context the collection is emptied before each chunk, so the
-                    // new reader needs no _id condition.
+                    // new reader needs no _id condition; a related table staged with its leading
+                    // table has a collection of its own.
                     mongodbAdapter.CleanTable(tableName);
+                    if (RestExecutionContext.Current.IsRelatedTable(query.Table)) mongodbAdapter.CleanTable(query.Table);
                     lastId = null;
                 }
 

@@ -104,8 +104,7 @@ namespace Fenbeno.Connectors.RestConnector
                 return;
             }
 
-            var table = string.IsNullOrWhiteSpace(currentSchema) ? currentTable : currentSchema;
-            BuildContext.IsTableFetched = !string.IsNullOrWhiteSpace(table) && IsRelatedTable(table) && adapter.Mongodb.Count(table) > 0;
+            BuildContext.IsTableFetched = !string.IsNullOrWhiteSpace(currentTable) && IsRelatedTable(currentTable) && adapter.Mongodb.Count(currentTable) > 0;
         }
 
         #region recorded data

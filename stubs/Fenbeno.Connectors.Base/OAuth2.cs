@@ -13,7 +13,6 @@ namespace Fenbeno.Connectors.Base.OAuth2
     {
         public string ClientId { get; set; }
         public string ClientSecret { get; set; }
-        public string TokenUrl { get; set; }
     }
 
     public abstract class OAuth2Client

@@ -41,6 +41,7 @@ typedef struct {
     sqlite3_stmt *st;
     const short *types; /* fixed result types of a catalog call, else NULL */
     int has_row;
+    int ended;          /* the rows ran out: no more until executed again */
     int col;            /* column of the last SQLGetData */
     size_t offset;      /* bytes of that column already handed out */
     int done;
@@ -305,7 +306,7 @@ static void load_collection(dbc_t *d, sqlite3 *sq, const char *name)
     mongoc_collection_destroy(coll);
 
     tables_t ts = { 0 };
-    find_table(&ts, name);
+    add_col(find_table(&ts, name), "_id", T_TEXT); /* an empty collection still has _id */
     for (int i = 0; i < count && (d->sampling <= 0 || i < d->sampling); i++) infer(&ts, 0, docs[i]);
     for (int k = 0; k < ts.count; k++) {
         table_t *t = &ts.items[k];
@@ -479,6 +480,7 @@ static SQLRETURN close_cursor(stmt_t *s)
 {
     if (s->st) sqlite3_reset(s->st);
     s->has_row = 0;
+    s->ended = 0;
     return SQL_SUCCESS;
 }
 
@@ -626,10 +628,10 @@ SQLRETURN SQL_API SQLFetch(SQLHSTMT h)
 {
     stmt_t *s = h;
     s->col = -1;
-    int rc = s->st ? sqlite3_step(s->st) : SQLITE_DONE;
+    int rc = s->st && !s->ended ? sqlite3_step(s->st) : SQLITE_DONE;
     if (rc == SQLITE_ROW) { s->has_row = 1; return SQL_SUCCESS; }
     s->has_row = 0;
-    if (rc == SQLITE_DONE) return SQL_NO_DATA;
+    if (rc == SQLITE_DONE) { s->ended = 1; return SQL_NO_DATA; }
     return fail(&s->diag, "HY000", sqlite3_errmsg(s->sq));
 }
 
