@@ -280,7 +280,10 @@ namespace Fenbeno.Connectors.RestConnector
                     // new reader needs no _id condition; a related table staged with its leading
                     // table has a collection of its own.
                     mongodbAdapter.CleanTable(tableName);
-                    if (RestExecutionContext.Current.IsRelatedTable(query.Table)) mongodbAdapter.CleanTable(query.Table);
+                    if (RestExecutionContext.Current.IsRelatedTable(query.Table))
+                    {
+                        mongodbAdapter.CleanTable(query.Table);
+                    }
                     lastId = null;
                 }
 

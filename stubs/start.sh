@@ -4,8 +4,8 @@
 # Installs the Debian packages a fresh machine lacks. Run from anywhere; logs go to stubs/logs/.
 set -euo pipefail
 here="$(cd "$(dirname "$0")" && pwd)"
-mongo_port="${MONGO_PORT:-27017}"
-rest_port="${REST_PORT:-5080}"
+mongo_port=27017  # Settings.MongodbPort
+rest_port=5080    # config.json: Settings.Parameters.uri
 mkdir -p "$here/logs"
 
 packages="unixodbc unixodbc-dev odbcinst libsqlite3-dev libmongoc-dev pkg-config gcc"

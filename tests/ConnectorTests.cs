@@ -183,6 +183,17 @@ namespace RestConnector.Tests
         }
 
         [Fact]
+        public void ARelatedTableReadWithoutABuildSessionEndsWithItsLeadingTable()
+        {
+            var query = new Query { Table = "Lines", Schema = "Orders", Columns = new List<ColumnSchema> { Column("sku", 0) } };
+
+            var import = System.Threading.Tasks.Task.Run(() => Import(Own(), Parameters("{}"), query));
+
+            Assert.True(import.Wait(TimeSpan.FromSeconds(60)));
+            Assert.Equal(new object[] { "1a", "2a", "3a" }, import.Result.Select(r => r[0]));
+        }
+
+        [Fact]
         public void AnAuthenticatedSourceGetsTheStoredAccessToken()
         {
             var query = new Query { Table = "Orders", Columns = new List<ColumnSchema> { Column("id", 0, SqlDbType.Int) } };
