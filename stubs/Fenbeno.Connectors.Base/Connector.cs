@@ -111,11 +111,10 @@ namespace Fenbeno.Connectors.Base
     }
 
     /// <summary>
-    /// Records which connector registered which providers.
+    /// Registers a connector and its providers with the host's monitoring: here, a log line.
     /// </summary>
     public class ConnectorMonitoringManager
     {
-        public static readonly List<string> Registered = new List<string>();
         private readonly string name;
         private readonly List<string> providers = new List<string>();
 
@@ -134,10 +133,7 @@ namespace Fenbeno.Connectors.Base
 
         public void Register()
         {
-            lock (Registered)
-            {
-                Registered.Add($"{name}:{string.Join(",", providers)}");
-            }
+            Logging.ConnectorLogManager.GetLogger(nameof(ConnectorMonitoringManager)).Info($"Registered {name}: {string.Join(", ", providers)}");
         }
     }
 }

@@ -17,22 +17,20 @@ namespace Fenbeno.Connectors.Base.OAuth2
 
     public abstract class OAuth2Client
     {
-        public string ClientId { get; protected set; }
-        public string ClientSecret { get; protected set; }
         public string AccessToken { get; protected set; }
         public string RefreshToken { get; protected set; }
-        public DateTime ExpireAt { get; protected set; }
     }
 
+    /// <summary>
+    /// Keeps the tokens it is given; the client id, secret and expiry would serve a refresh,
+    /// which this stand-in never makes.
+    /// </summary>
     public class RestOAuth2Client : OAuth2Client
     {
         public RestOAuth2Client(string clientId, string clientSecret, string accessToken, string refreshToken, DateTime expireAt)
         {
-            ClientId = clientId;
-            ClientSecret = clientSecret;
             AccessToken = accessToken;
             RefreshToken = refreshToken;
-            ExpireAt = expireAt;
         }
     }
 
@@ -48,7 +46,6 @@ namespace Fenbeno.Connectors.Base.OAuth2
         /// </summary>
         public static Func<string, string, OAuth2Client> GetOAuth2ClientBuilder(string path, string accessToken, string refreshToken, DateTime expireAt)
         {
-            Parse(path);
             return (clientId, clientSecret) => new RestOAuth2Client(clientId, clientSecret, accessToken, refreshToken, expireAt);
         }
 
