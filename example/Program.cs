@@ -26,7 +26,7 @@ ConnectionParameters Parameters()
     return parameters;
 }
 
-// Each step runs on a connector of its own, closed at the end.
+// Each step runs on a connector of its own, closed at the end; metadata steps open it first.
 T Run<T>(Func<IConnectorDataReader, T> step)
 {
     var connector = new Fenbeno.Connectors.RestConnector.RestConnector();
@@ -34,54 +34,45 @@ T Run<T>(Func<IConnectorDataReader, T> step)
     finally { connector.Close(); }
 }
 
-TableSchema Schema(string table, string sql) => Run(c =>
+T Metadata<T>(Func<IConnectorDataReader, T> step) => Run(c =>
 {
     c.OpenMetadata(Parameters());
-    return c.GetTableSchema(null, table, sql, false);
+    return step(c);
 });
 
-List<TableSchema> Tables()
+List<TableSchema> Tables(IConnectorDataReader c)
 {
-    var tables = Run(c =>
-    {
-        c.OpenMetadata(Parameters());
-        Console.WriteLine($"Database: {string.Join(", ", c.GetDatabaseNames())}");
-        return c.GetAllTablesSchema(null);
-    });
+    Console.WriteLine($"Database: {string.Join(", ", c.GetDatabaseNames())}");
+    var tables = c.GetAllTablesSchema(null);
     foreach (var table in tables) Console.WriteLine($"Table {table.TableName} (schema {table.SchemaName})");
     return tables;
 }
 
-void PrintSchema(string table, string sql)
+TableSchema Describe(IConnectorDataReader c, string table, string sql)
 {
-    var schema = Schema(table, sql);
-    if (schema == null) { Console.WriteLine($"No table {table}"); return; }
-    Console.WriteLine($"Schema of {table}: {string.Join(", ", schema.Columns.Select(c => $"{c.ColumnName} {c.DbType}"))}");
+    var schema = c.GetTableSchema(null, table, sql, false);
+    Console.WriteLine(schema == null
+        ? $"No table {table}"
+        : $"Schema of {table}: {string.Join(", ", schema.Columns.Select(col => $"{col.ColumnName} {col.DbType}"))}");
+    return schema;
 }
 
-void Preview(string table, int rows)
+int Preview(IConnectorDataReader c, TableSchema schema, int rows)
 {
-    Run(c =>
-    {
-        c.OpenMetadata(Parameters());
-        var columns = c.GetTableSchema(null, table, null, false).Columns;
-        using var reader = c.GetPreviewData(new Query { Table = table, Columns = columns }, rows);
-        Console.WriteLine($"Preview of {table}:");
-        while (reader.Read()) Console.WriteLine("  " + string.Join(" | ", Enumerable.Range(0, reader.FieldCount).Select(reader.GetValue)));
-        return 0;
-    });
+    using var reader = c.GetPreviewData(new Query { Table = schema.TableName, Columns = schema.Columns }, rows);
+    Console.WriteLine($"Preview of {schema.TableName}:");
+    while (reader.Read()) Console.WriteLine("  " + string.Join(" | ", Enumerable.Range(0, reader.FieldCount).Select(reader.GetValue)));
+    return 0;
 }
 
-void Read(string table)
+void Read(TableSchema schema)
 {
-    var schema = Schema(table, null);
-    var query = new Query { Table = table, Schema = schema.SchemaName, Columns = schema.Columns };
+    var query = new Query { Table = schema.TableName, Schema = schema.SchemaName, Columns = schema.Columns };
     if (options.TryGetValue("since", out var since))
     {
-        var column = query.Columns.FirstOrDefault(c => c.ColumnName == accumulativeColumn)?.ColumnName ?? accumulativeColumn;
         query.WhereColumn = new WhereColumn
         {
-            ColumnName = column, Operator = ComparisonOperator.Greater, ExpectedValueString = since,
+            ColumnName = accumulativeColumn, Operator = ComparisonOperator.Greater, ExpectedValueString = since,
             ExpectedValueLong = long.TryParse(since, out var l) ? l : null,
             ExpectedValueDecimal = decimal.TryParse(since, out var d) ? d : null,
             ExpectedValueTimeStamp = DateTime.TryParse(since, out var t) ? t : null
@@ -91,7 +82,7 @@ void Read(string table)
     Run(c =>
     {
         c.OpenQuery(Parameters(), query);
-        Console.WriteLine($"Rows of {table}: {string.Join(" | ", query.Columns.Select(col => col.ColumnName))}");
+        Console.WriteLine($"Rows of {schema.TableName}: {string.Join(" | ", query.Columns.Select(col => col.ColumnName))}");
         var count = 0;
         while (c.Read())
         {
@@ -110,19 +101,20 @@ try
 {
     switch (command)
     {
-        case "tables": Tables(); break;
-        case "schema": PrintSchema(name, words.Skip(2).FirstOrDefault()); break;
-        case "preview": Preview(name, int.Parse(words.Skip(2).FirstOrDefault() ?? "5")); break;
-        case "read": Read(name); break;
+        case "tables": Metadata(Tables); break;
+        case "schema": Metadata(c => Describe(c, name, words.Skip(2).FirstOrDefault())); break;
+        case "preview": Metadata(c => Preview(c, c.GetTableSchema(null, name, null, false), int.Parse(words.Skip(2).FirstOrDefault() ?? "5"))); break;
+        case "read": Read(Metadata(c => c.GetTableSchema(null, name, null, false))); break;
         case "manifest": Console.WriteLine(Run(c => c.GetManifest())); break;
         case "all":
-            foreach (var table in Tables())
+            // One metadata connection describes and previews every table; each import has its own.
+            var schemas = Metadata(c => Tables(c).Select(table =>
             {
-                PrintSchema(table.TableName, null);
-                Preview(table.TableName, 3);
-                Read(table.TableName);
-            }
-
+                var schema = Describe(c, table.TableName, null);
+                Preview(c, schema, 3);
+                return schema;
+            }).ToList());
+            schemas.ForEach(Read);
             break;
         default: Console.Error.WriteLine($"Unknown command {command}"); return 1;
     }
