@@ -245,6 +245,15 @@ static sqlite3_stmt *insert_stmt(sqlite3 *sq, table_t *t)
     return st;
 }
 
+/* The document an iterator holds, read in place */
+static void sub_document(const bson_iter_t *it, bson_t *sub)
+{
+    const uint8_t *data;
+    uint32_t len;
+    bson_iter_document(it, &len, &data);
+    bson_init_static(sub, data, len);
+}
+
 /* Infers the columns of one document: arrays become child tables */
 static void infer(tables_t *ts, int index, const bson_t *doc)
 {
@@ -264,9 +273,8 @@ static void infer(tables_t *ts, int index, const bson_t *doc)
         bson_iter_recurse(&it, &items);
         while (bson_iter_next(&items)) {
             if (BSON_ITER_HOLDS_DOCUMENT(&items)) {
-                const uint8_t *data; uint32_t len; bson_t sub;
-                bson_iter_document(&items, &len, &data);
-                bson_init_static(&sub, data, len);
+                bson_t sub;
+                sub_document(&items, &sub);
                 infer(ts, child_index, &sub);
                 child = &ts->items[child_index];
             } else {
@@ -326,9 +334,8 @@ static void load_collection(dbc_t *d, sqlite3 *sq, const char *name)
             bson_iter_recurse(&arr, &items);
             while (bson_iter_next(&items)) {
                 if (BSON_ITER_HOLDS_DOCUMENT(&items)) {
-                    const uint8_t *data; uint32_t len; bson_t sub;
-                    bson_iter_document(&items, &len, &data);
-                    bson_init_static(&sub, data, len);
+                    bson_t sub;
+                    sub_document(&items, &sub);
                     insert_row(st, t, &sub, NULL, has_id ? &id : NULL);
                 } else {
                     insert_row(st, t, NULL, &items, has_id ? &id : NULL);
