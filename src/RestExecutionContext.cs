@@ -37,7 +37,6 @@ namespace Fenbeno.Connectors.RestConnector
         private readonly ConcurrentDictionary<string, int> pageCounters = new ConcurrentDictionary<string, int>(StringComparer.OrdinalIgnoreCase);
         private readonly ConcurrentDictionary<string, bool> executedActions = new ConcurrentDictionary<string, bool>(StringComparer.OrdinalIgnoreCase);
 
-        private string currentSchema;
         private string currentTable;
 
         public static RestExecutionContext Current { get; private set; }
@@ -65,15 +64,7 @@ namespace Fenbeno.Connectors.RestConnector
 
         internal BuildContext BuildContext { get; private set; }
 
-        public string CurrentSchema
-        {
-            get => currentSchema;
-            set
-            {
-                currentSchema = value;
-                UpdateBuildContext();
-            }
-        }
+        public string CurrentSchema { get; set; }
 
         public string CurrentTable
         {
