@@ -1,6 +1,6 @@
 // The host's part: builds the connector (its config.json beside the assembly), calls it through
 // IConnectorDataReader and prints what comes back.
-//   example [command] [--params <json>] [--build <id>] [--since <value>]
+//   example [command] [--params <json>] [--build <id>] [--since <column>=<value>]
 //   commands: tables | schema <table> [sql] | preview <table> [rows] | read <table> | manifest
 //   without a command: the tables, then a schema, a preview and the rows of each.
 using System;
@@ -8,8 +8,6 @@ using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using Fenbeno.Connectors.Base;
-
-const string accumulativeColumn = "updated"; // the field the shipped config's Orders table filters on
 
 var options = new Dictionary<string, string>();
 var words = new List<string>();
@@ -68,11 +66,14 @@ int Preview(IConnectorDataReader c, TableSchema schema, int rows)
 void Read(TableSchema schema)
 {
     var query = new Query { Table = schema.TableName, Schema = schema.SchemaName, Columns = schema.Columns };
-    if (options.TryGetValue("since", out var since))
+    if (options.TryGetValue("since", out var condition))
     {
+        // The host picks the incremental column: <column>=<value>, split at the first '='.
+        var column = condition.Split('=', 2)[0];
+        var since = condition.Substring(column.Length + 1);
         query.WhereColumn = new WhereColumn
         {
-            ColumnName = accumulativeColumn, Operator = ComparisonOperator.Greater, ExpectedValueString = since,
+            ColumnName = column, Operator = ComparisonOperator.Greater, ExpectedValueString = since,
             ExpectedValueLong = long.TryParse(since, out var l) ? l : null,
             ExpectedValueDecimal = decimal.TryParse(since, out var d) ? d : null,
             ExpectedValueTimeStamp = DateTime.TryParse(since, out var t) ? t : null
@@ -103,8 +104,10 @@ try
     {
         case "tables": Metadata(Tables); break;
         case "schema": Metadata(c => Describe(c, name, words.Skip(2).FirstOrDefault())); break;
-        case "preview": Metadata(c => Preview(c, c.GetTableSchema(null, name, null, false), int.Parse(words.Skip(2).FirstOrDefault() ?? "5"))); break;
-        case "read": Read(Metadata(c => c.GetTableSchema(null, name, null, false))); break;
+        case "preview": Metadata(c => Describe(c, name, null) is { } schema ? Preview(c, schema, int.Parse(words.Skip(2).FirstOrDefault() ?? "5")) : 0); break;
+        case "read":
+            if (Metadata(c => Describe(c, name, null)) is { } table) Read(table);
+            break;
         case "manifest": Console.WriteLine(Run(c => c.GetManifest())); break;
         case "all":
             // One metadata connection describes and previews every table; each import has its own.
