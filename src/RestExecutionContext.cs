@@ -265,8 +265,6 @@ namespace Fenbeno.Connectors.RestConnector
                 case "today":
                     var format = config.RestConfig.Settings?.TodayFormat;
                     return DateTime.Today.AddDays(offset ?? 0).ToString(string.IsNullOrWhiteSpace(format) ? "yyyy-MM-dd" : format, CultureInfo.InvariantCulture);
-                case "now":
-                    return DateTimeOffset.UtcNow.AddSeconds(offset ?? 0).ToUnixTimeSeconds().ToString(CultureInfo.InvariantCulture);
                 case "accumulative":
                     restParameters.TryGetValue(name, out var accumulative);
                     if (accumulative is IDictionary<string, string> defaults)

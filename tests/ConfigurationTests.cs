@@ -19,7 +19,7 @@ namespace RestConnector.Tests
   'Tables': [
     { 'Name': 'Orders', 'Path': 'orders/[@today+1]', 'Base': '[@Settings.Parameters.uri]',
       'Headers': { 'Authorization': 'Bearer [@accesstoken]', 'X-Since': '[@accumulative]', 'X-Key': '[@apiKey]', 'X-Size': '[@size]', 'X-None': 'a[@missing]b' },
-      'QueryParameters': { 'page': '[@page+1]', 'sum': '${1+2}', 'double': '${[@size]*2}', 'now': '[@now - 60]' },
+      'QueryParameters': { 'page': '[@page+1]', 'sum': '${1+2}', 'double': '${[@size]*2}' },
       'AccumulativeSettings': { 'DefaultValue': '2020-01-01' },
       'PagingConfig': { 'FirstPage': '5', 'KeepUrl': true, 'QueryParameters': { 'page': '[@page + 2]' } } },
     { 'Name': 'Items', 'Path': '[@TABLES.orders.path]/items', 'Public': false }
@@ -52,8 +52,6 @@ namespace RestConnector.Tests
             var query = orders.QueryParameters;
             Assert.Equal("3", query["sum"]);
             Assert.Equal("20", query["double"]);
-            var now = long.Parse(query["now"], CultureInfo.InvariantCulture);
-            Assert.InRange(DateTimeOffset.UtcNow.ToUnixTimeSeconds() - 60 - now, -5, 5);
 
             // The raw value stays in place: a second read resolves again.
             Assert.Equal("[@page+1]", ((ActionConfig)((Castle.DynamicProxy.IProxyTargetAccessor)orders).DynProxyGetTarget()).QueryParameters["page"]);
