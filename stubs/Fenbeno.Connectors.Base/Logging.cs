@@ -17,7 +17,7 @@ namespace Fenbeno.Connectors.Base.Logging
 
     public static class ConnectorLogManager
     {
-        public static bool DebugEnabled { get; set; } = !string.IsNullOrEmpty(Environment.GetEnvironmentVariable("CONNECTOR_LOG_DEBUG"));
+        public static bool DebugEnabled { get; } = !string.IsNullOrEmpty(Environment.GetEnvironmentVariable("CONNECTOR_LOG_DEBUG"));
 
         public static IConnectorLog GetLogger(string name) => new StderrLog(name);
 

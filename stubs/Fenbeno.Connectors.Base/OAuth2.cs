@@ -1,5 +1,5 @@
 // Stand-in for the data-import host's SDK OAuth2 part. The sign-in service is not rebuilt: the
-// client keeps the tokens it is given and hands out the access token; it never refreshes.
+// client keeps the access token it is given and hands it out; it never refreshes.
 using System;
 using System.IO;
 using Newtonsoft.Json;
@@ -18,19 +18,17 @@ namespace Fenbeno.Connectors.Base.OAuth2
     public abstract class OAuth2Client
     {
         public string AccessToken { get; protected set; }
-        public string RefreshToken { get; protected set; }
     }
 
     /// <summary>
-    /// Keeps the tokens it is given; the client id, secret and expiry would serve a refresh,
-    /// which this stand-in never makes.
+    /// Keeps the access token it is given; the client id, secret, refresh token and expiry would
+    /// serve a refresh, which this stand-in never makes.
     /// </summary>
     public class RestOAuth2Client : OAuth2Client
     {
         public RestOAuth2Client(string clientId, string clientSecret, string accessToken, string refreshToken, DateTime expireAt)
         {
             AccessToken = accessToken;
-            RefreshToken = refreshToken;
         }
     }
 

@@ -19,7 +19,6 @@ namespace System.Collections.Async
     public sealed class AsyncEnumerator<T> : IAsyncEnumerator<T>
     {
         private readonly Func<Yield, Task> producer;
-        private readonly Action onDispose;
         private readonly Yield yield;
         private TaskCompletionSource<bool> moveNext;
         private TaskCompletionSource<bool> resume;
@@ -29,7 +28,6 @@ namespace System.Collections.Async
         public AsyncEnumerator(Func<Yield, Task> producer, Action onDispose = null)
         {
             this.producer = producer ?? throw new ArgumentNullException(nameof(producer));
-            this.onDispose = onDispose;
             yield = new Yield(this);
         }
 
@@ -105,8 +103,6 @@ namespace System.Collections.Async
                 finished = true;
                 resume?.TrySetCanceled();
             }
-
-            onDispose?.Invoke();
         }
 
         public sealed class Yield

@@ -12,8 +12,6 @@ namespace MongodStandIn
 
         // database -> collection -> documents in insertion order
         private readonly Dictionary<string, Dictionary<string, List<BsonDocument>>> databases = new Dictionary<string, Dictionary<string, List<BsonDocument>>>();
-        private readonly Dictionary<long, (string Ns, Queue<BsonDocument> Pending)> cursors = new Dictionary<long, (string, Queue<BsonDocument>)>();
-        private long nextCursorId = 1;
 
         public BsonDocument Execute(string name, string db, BsonDocument command, int connectionId)
         {
@@ -30,8 +28,6 @@ namespace MongodStandIn
                             { "localTime", DateTime.UtcNow }, { "logicalSessionTimeoutMinutes", 30 }, { "connectionId", connectionId },
                             { "minWireVersion", 0 }, { "maxWireVersion", MaxWireVersion }, { "readOnly", false }
                         };
-                    case "buildinfo":
-                        return new BsonDocument { { "version", "6.0.0" }, { "versionArray", new BsonArray { 6, 0, 0, 0 } }, { "maxBsonObjectSize", 16 * 1024 * 1024 } };
                     case "ping":
                     case "endsessions":
                         return new BsonDocument();
@@ -46,25 +42,8 @@ namespace MongodStandIn
                         return Delete(db, command[name].AsString, command["deletes"].AsBsonArray);
                     case "find":
                         return Find(db, command[name].AsString, command);
-                    case "getmore":
-                        return GetMore(command[name].ToInt64(), command.GetValue("batchSize", 0).ToInt32());
-                    case "killcursors":
-                        var killed = command["cursors"].AsBsonArray;
-                        foreach (var id in killed)
-                        {
-                            cursors.Remove(id.ToInt64());
-                        }
-
-                        return new BsonDocument { { "cursorsKilled", killed }, { "cursorsNotFound", new BsonArray() }, { "cursorsAlive", new BsonArray() }, { "cursorsUnknown", new BsonArray() } };
                     case "aggregate":
                         return Aggregate(db, command[name].AsString, command);
-                    case "drop":
-                        if (databases.TryGetValue(db, out var collections))
-                        {
-                            collections.Remove(command[name].AsString);
-                        }
-
-                        return new BsonDocument { { "ns", $"{db}.{command[name]}" } };
                     case "dropdatabase":
                         databases.Remove(db);
                         return new BsonDocument { { "dropped", db } };
@@ -101,7 +80,7 @@ namespace MongodStandIn
             var batch = names
                 .Select(n => new BsonDocument { { "name", n }, { "type", "collection" }, { "options", new BsonDocument() }, { "info", new BsonDocument("readOnly", false) } })
                 .Where(d => Matches(d, filter));
-            return Cursor($"{db}.$cmd.listCollections", batch, 0, 0);
+            return Cursor($"{db}.$cmd.listCollections", batch);
         }
 
         private BsonDocument Insert(string db, string name, BsonArray documents)
@@ -131,20 +110,7 @@ namespace MongodStandIn
                     break;
                 }
 
-                var filter = delete["q"].AsBsonDocument;
-                if (delete.GetValue("limit", 0).ToInt32() == 1)
-                {
-                    var index = collection.FindIndex(d => Matches(d, filter));
-                    if (index >= 0)
-                    {
-                        collection.RemoveAt(index);
-                        removed++;
-                    }
-
-                    continue;
-                }
-
-                removed += collection.RemoveAll(d => Matches(d, filter));
+                removed += collection.RemoveAll(d => Matches(d, delete["q"].AsBsonDocument));
             }
 
             return new BsonDocument("n", removed);
@@ -164,7 +130,6 @@ namespace MongodStandIn
                     : documents.OrderBy(d => d.GetValue(field.Name, BsonNull.Value));
             }
 
-            documents = documents.Skip(command.GetValue("skip", 0).ToInt32());
             var limit = Math.Abs(command.GetValue("limit", 0).ToInt32());
             if (limit > 0)
             {
@@ -176,28 +141,11 @@ namespace MongodStandIn
                 documents = documents.Select(d => Project(d, projection.AsBsonDocument));
             }
 
-            var batchSize = command.GetValue("batchSize", 0).ToInt32();
-            if (command.GetValue("singleBatch", false).ToBoolean())
-            {
-                batchSize = 0;
-            }
-
-            return Cursor($"{db}.{name}", documents.Select(d => (BsonDocument)d.DeepClone()), batchSize, 0);
-        }
-
-        private BsonDocument GetMore(long cursorId, int batchSize)
-        {
-            if (!cursors.TryGetValue(cursorId, out var cursor))
-            {
-                throw new InvalidOperationException($"cursor id {cursorId} not found");
-            }
-
-            cursors.Remove(cursorId);
-            return Cursor(cursor.Ns, cursor.Pending, batchSize, 1);
+            return Cursor($"{db}.{name}", documents.Select(d => (BsonDocument)d.DeepClone()));
         }
 
         /// <summary>
-        /// The count pipeline: $match, $skip, $limit and a $group that sums 1.
+        /// The count pipeline: $match and a $group that sums 1.
         /// </summary>
         private BsonDocument Aggregate(string db, string name, BsonDocument command)
         {
@@ -208,12 +156,6 @@ namespace MongodStandIn
                 {
                     case "$match":
                         documents = documents.Where(d => Matches(d, stage.Value.AsBsonDocument)).ToList();
-                        break;
-                    case "$skip":
-                        documents = documents.Skip(stage.Value.ToInt32()).ToList();
-                        break;
-                    case "$limit":
-                        documents = documents.Take(stage.Value.ToInt32()).ToList();
                         break;
                     case "$group":
                         var group = stage.Value.AsBsonDocument;
@@ -231,26 +173,15 @@ namespace MongodStandIn
                 }
             }
 
-            return Cursor($"{db}.{name}", documents, 0, 0);
+            return Cursor($"{db}.{name}", documents);
         }
 
-        private BsonDocument Cursor(string ns, IEnumerable<BsonDocument> documents, int batchSize, int batchKind)
+        /// <summary>
+        /// Every answer is one whole batch, so the cursor id is 0.
+        /// </summary>
+        private static BsonDocument Cursor(string ns, IEnumerable<BsonDocument> documents)
         {
-            var rest = new Queue<BsonDocument>(documents);
-            var batch = new BsonArray();
-            while (rest.Count > 0 && (batchSize <= 0 || batch.Count < batchSize))
-            {
-                batch.Add(rest.Dequeue());
-            }
-
-            long id = 0;
-            if (rest.Count > 0)
-            {
-                id = nextCursorId++;
-                cursors[id] = (ns, rest);
-            }
-
-            return new BsonDocument("cursor", new BsonDocument { { "id", id }, { "ns", ns }, { batchKind == 0 ? "firstBatch" : "nextBatch", batch } });
+            return new BsonDocument("cursor", new BsonDocument { { "id", 0L }, { "ns", ns }, { "firstBatch", new BsonArray(documents) } });
         }
 
         /// <summary>
@@ -261,22 +192,12 @@ namespace MongodStandIn
             return filter.Elements.All(e => document.TryGetValue(e.Name, out var value) && value.Equals(e.Value));
         }
 
+        /// <summary>
+        /// An inclusion projection: the listed fields, and _id unless it is excluded.
+        /// </summary>
         private static BsonDocument Project(BsonDocument document, BsonDocument projection)
         {
-            var fields = projection.Elements.Where(e => e.Name != "_id").ToList();
-            var include = fields.Count > 0 ? fields[0].Value.ToBoolean() : !projection.Contains("_id") || projection["_id"].ToBoolean();
-            var keepId = !projection.Contains("_id") || projection["_id"].ToBoolean();
-            var result = new BsonDocument();
-            foreach (var element in document)
-            {
-                var listed = fields.Any(f => f.Name == element.Name);
-                if (element.Name == "_id" ? keepId : listed == include)
-                {
-                    result.Add(element);
-                }
-            }
-
-            return result;
+            return new BsonDocument(document.Elements.Where(e => projection.GetValue(e.Name, e.Name == "_id").ToBoolean()));
         }
     }
 }

@@ -23,7 +23,7 @@ static const char *type_names[] = { "VARCHAR", "VARCHAR", "INTEGER", "BIGINT", "
 
 typedef struct { char state[6]; char message[512]; int present; } diag_t;
 
-typedef struct { int unused; diag_t diag; } env_t;
+typedef struct { diag_t diag; } env_t;
 
 typedef struct {
     diag_t diag;
@@ -444,7 +444,6 @@ static short sql_type_of(const char *decl)
     if (strcasecmp(decl, "DOUBLE") == 0) return SQL_DOUBLE;
     if (strcasecmp(decl, "BIT") == 0) return SQL_BIT;
     if (strcasecmp(decl, "TIMESTAMP") == 0) return SQL_TYPE_TIMESTAMP;
-    if (strcasecmp(decl, "SMALLINT") == 0) return SQL_SMALLINT;
     return SQL_WVARCHAR;
 }
 
