@@ -109,13 +109,16 @@ namespace RestConnector.Tests
             var connector = new Connector();
             connector.OpenMetadata(Parameters());
 
-            var table = connector.GetTableSchema(null, "Customers", null, false);
-            var custom = connector.GetTableSchema(null, "Customers", "select name, id from Customers", false);
+            var table = connector.GetTableSchema(null, "orders", null, false);
+            var custom = connector.GetTableSchema(null, "Orders", "select total, id from Orders where customerId = 1", false);
+            var missing = connector.GetTableSchema(null, "NoSuch", null, false);
             Assert.Throws<ArgumentException>(() => connector.GetTableSchema(null, " ", null, false));
             connector.Close();
 
-            Assert.Equal(new[] { "_id:NVarChar", "id:Int", "name:NVarChar", "city:NVarChar", "since:NVarChar" }, table.Columns.Select(c => $"{c.ColumnName}:{c.DbType}"));
-            Assert.Equal(new[] { "name:NVarChar", "id:Int" }, custom.Columns.Select(c => $"{c.ColumnName}:{c.DbType}"));
+            Assert.Equal(new[] { "_id:NVarChar:0", "id:Int:1", "customerId:Int:2", "total:Float:3", "updated:NVarChar:4" },
+                table.Columns.Select(c => $"{c.ColumnName}:{c.DbType}:{c.ColumnOrder}"));
+            Assert.Equal(new[] { "total:Float:0", "id:Int:1" }, custom.Columns.Select(c => $"{c.ColumnName}:{c.DbType}:{c.ColumnOrder}"));
+            Assert.Null(missing);
         }
 
         [Fact]

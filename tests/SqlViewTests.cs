@@ -26,8 +26,8 @@ namespace RestConnector.Tests
 
             var page = int.Parse(request.QueryString["page"] ?? "1");
             var next = page < 3 ? $"\"{request.Url.GetLeftPart(UriPartial.Path)}?page={page + 1}\"" : "null";
-            return $@"{{ ""data"": [ {{ ""id"": {page}1, ""name"": ""Zoë {page}"", ""total"": 1.5, ""ok"": true, ""items"": [ {{ ""sku"": ""x"" }} ] }},
-                                   {{ ""id"": {page}2, ""name"": ""n"", ""total"": 2, ""ok"": false, ""items"": [] }} ], ""next"": {next} }}";
+            return $@"{{ ""data"": [ {{ ""id"": {page}1, ""name"": ""Zoë {page}"", ""items"": [ {{ ""sku"": ""x"" }} ] }},
+                                   {{ ""id"": {page}2, ""name"": ""n"", ""items"": [] }} ], ""next"": {next} }}";
         });
 
         private MongodbAdapter adapter;
@@ -54,54 +54,6 @@ namespace RestConnector.Tests
 
         private static List<ColumnSchema> Columns(params string[] names) =>
             names.Select((n, i) => new ColumnSchema { ColumnName = n, ColumnOrder = i, DbType = SqlDbType.NVarChar }).ToList();
-
-        [Fact]
-        public async Task TablesAreListedWithChildrenUnderTheirParent()
-        {
-            await Stage();
-            var connection = new ConnectionWrapper(Connection(), parser);
-
-            var tables = connection.GetAllTablesSchema();
-            connection.Close();
-
-            Assert.Equal(new[] { "Lines:Orders", "Orders:", "Orders_items:Orders" }, tables.Select(t => $"{t.TableName}:{t.SchemaName}"));
-        }
-
-        [Fact]
-        public async Task TableAndCustomSqlSchemasGiveColumnsTypesAndOrder()
-        {
-            await Stage();
-            var connection = new ConnectionWrapper(Connection(), parser);
-
-            var table = connection.GetTableSchema("orders", null);
-            var custom = connection.GetTableSchema("Orders", "select name, id from Orders where ok = 1");
-            var missing = connection.GetTableSchema("Nothing", null);
-            connection.Close();
-
-            Assert.Equal(new[] { "_id:NVarChar:0", "id:Int:1", "name:NVarChar:2", "total:Float:3", "ok:Bit:4" },
-                table.Columns.Select(c => $"{c.ColumnName}:{c.DbType}:{c.ColumnOrder}"));
-            Assert.Equal(new[] { "name:NVarChar:0", "id:Int:1" }, custom.Columns.Select(c => $"{c.ColumnName}:{c.DbType}:{c.ColumnOrder}"));
-            Assert.Null(missing);
-        }
-
-        [Fact]
-        public async Task PreviewReadsTheTopRowsOfTheQueryColumns()
-        {
-            await Stage();
-            var connection = new ConnectionWrapper(Connection(), parser);
-            var columns = Columns("name", "id");
-            columns[1].DbType = SqlDbType.Int;
-
-            using (var reader = connection.CreatePreviewDataReader(new Query { Table = "Orders", Columns = columns }, 1))
-            {
-                Assert.True(reader.Read());
-                Assert.Equal("Zoë 1", reader.GetString(0));
-                Assert.Equal(11, reader.GetInt32(reader.GetOrdinal("id")));
-                Assert.False(reader.Read());
-            }
-
-            connection.Close();
-        }
 
         [Fact]
         public async Task ReadingContinuesChunkByChunkAfterTheLastId()

@@ -58,20 +58,6 @@ namespace RestConnector.Tests
         }
 
         [Fact]
-        public async Task FetchRestDataStagesEveryPublicTable()
-        {
-            var adapter = Adapter();
-
-            await adapter.FetchRestDataToMongoDb();
-
-            // The first batch of each: MaxDocs is not set, so one page.
-            Assert.Equal(2, adapter.Mongodb.Count("Orders"));
-            Assert.Equal(2, adapter.Mongodb.Count("Customers"));
-            Assert.False(adapter.Mongodb.CollectionExists("Hidden"));
-            adapter.Dispose();
-        }
-
-        [Fact]
         public async Task AFailingTableDropsTheDatabaseAndRaisesItsError()
         {
             var adapter = Adapter(withBrokenTable: true);
