@@ -69,11 +69,11 @@ void Read(TableSchema schema)
     if (options.TryGetValue("since", out var condition))
     {
         // The host picks the incremental column: <column>=<value>, split at the first '='.
-        var column = condition.Split('=', 2)[0];
-        var since = condition.Substring(column.Length + 1);
+        var parts = condition.Split('=', 2);
+        var since = parts[1];
         query.WhereColumn = new WhereColumn
         {
-            ColumnName = column, Operator = ComparisonOperator.Greater, ExpectedValueString = since,
+            ColumnName = parts[0], Operator = ComparisonOperator.Greater, ExpectedValueString = since,
             ExpectedValueLong = long.TryParse(since, out var l) ? l : null,
             ExpectedValueDecimal = decimal.TryParse(since, out var d) ? d : null,
             ExpectedValueTimeStamp = DateTime.TryParse(since, out var t) ? t : null
