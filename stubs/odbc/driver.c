@@ -287,6 +287,7 @@ static void infer(tables_t *ts, int index, const bson_t *doc)
 
 static void insert_row(sqlite3_stmt *st, table_t *t, const bson_t *doc, const bson_iter_t *scalar, const bson_iter_t *parent_id)
 {
+    if (!st) return; /* a table whose name differs only in case from one already created */
     sqlite3_reset(st);
     sqlite3_clear_bindings(st);
     for (int i = 0; i < t->ncols; i++) {
