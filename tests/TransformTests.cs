@@ -20,8 +20,7 @@ namespace RestConnector.Tests
 
             Assert.False(result.Contains("name"));
             Assert.Equal(new BsonDocument("city", "c"), result["address"]);
-            // Elements that are not documents are dropped from the rebuilt array.
-            Assert.Equal(new BsonArray { new BsonDocument("sku", "x") }, result["lines"]);
+            Assert.Equal(new BsonArray { new BsonDocument("sku", "x"), 5 }, result["lines"]);
         }
 
         [Fact]
@@ -48,7 +47,7 @@ namespace RestConnector.Tests
             var result = await new TypesTransformer(new Dictionary<string, BsonType>
             {
                 { "when", BsonType.DateTime }, { "ms", BsonType.DateTime }, { "address", BsonType.String },
-                { "lines", BsonType.String }, { "bad", BsonType.DateTime }, { "id", BsonType.String }
+                { "lines.qty", BsonType.String }, { "lines", BsonType.String }, { "bad", BsonType.DateTime }, { "id", BsonType.String }
             }).Transform(Doc());
 
             Assert.Equal(new DateTime(2020, 1, 2, 3, 4, 5, DateTimeKind.Utc), result["when"].ToUniversalTime());
@@ -60,11 +59,13 @@ namespace RestConnector.Tests
         }
 
         [Fact]
-        public async Task LinkedTableReferenceIsStoredWithoutARequest()
+        public async Task LinkedTableReferenceIsStoredWithoutARequestAndAParentWithoutTheFieldIdIsKept()
         {
             var linked = new LinkedTable { Name = "tags", LinkedTableReference = "[ { t: 1 } ]" };
+            var unlinked = new LinkedTable { Name = "notes", FieldId = "noteId", LinkedTablePath = "notes/{noteId}", LinkedTableDataPath = "notes" };
             var container = new ContainerTransformer();
             container.AddTransformer(new LinkTableTransformer(linked, new ActionConfig { Name = "Orders", ConfigPath = "Tables.Orders" }));
+            container.AddTransformer(new LinkTableTransformer(unlinked, new ActionConfig { Name = "Orders", ConfigPath = "Tables.Orders" }));
             container.AddTransformer(new IncludeOnlyPropertiesTransformer(new List<string> { "id", "tags" }));
 
             var result = await container.Transform(Doc());

@@ -37,10 +37,9 @@ namespace Fenbeno.Connectors.RestConnector.Transform
 						break;
 					case BsonType.Array:
 						var result = field.AsBsonArray
-							.Where(elem => elem.BsonType == BsonType.Document)
-							.Select(elem => RemoveField(names.Skip(1).ToList(), elem.AsBsonDocument));
-						// Elements that are not documents, such as numbers, are dropped from the
-						// rebuilt array.
+							.Select(elem => elem.BsonType == BsonType.Document ? RemoveField(names.Skip(1).ToList(), elem.AsBsonDocument) : elem);
+						// Elements that are not documents, such as numbers, are kept as they are in
+						// the rebuilt array.
 						token[names[0]] = new BsonArray(result);
 						break;
 				}

@@ -48,8 +48,8 @@ namespace Fenbeno.Connectors.RestConnector.Transform
 			}
 			var fieldId = linkedTableConfig.FieldId;
 			if (fieldId == null) return token;
-			// The indexer throws KeyNotFoundException when the parent lacks this field.
-			var linkedIdValue = token[fieldId];
+			// A parent that lacks this field gets null and is returned unlinked.
+			var linkedIdValue = token.GetValue(fieldId, null);
 			if (linkedIdValue == null) return token;
 			// Path "/orders/{customerId}/items" with customerId 42 becomes "/orders/42/items".
 			var path = BuildTablePath(linkedTableConfig.LinkedTablePath, fieldId, linkedIdValue.ToString());

@@ -61,10 +61,9 @@ namespace Fenbeno.Connectors.RestConnector.Transform
 						token[names[0]] = nested;
 						break;
 					case BsonType.Array:
-						// Elements that are not documents are dropped from the rebuilt array.
+						// Elements that are not documents are kept as they are in the rebuilt array.
 						var result = nestedToken.AsBsonArray
-							.Where(elem => elem.BsonType == BsonType.Document)
-							.Select(elem => TransformField(names.Skip(1).ToList(), targetType, elem.AsBsonDocument));
+							.Select(elem => elem.BsonType == BsonType.Document ? TransformField(names.Skip(1).ToList(), targetType, elem.AsBsonDocument) : elem);
 						token[names[0]] = new BsonArray(result);
 						break;
 				}
