@@ -140,6 +140,7 @@ namespace RestConnector.Tests
             Assert.Equal(new Dictionary<string, string> { { "a", "1" }, { "b", "3" } }, merged.Headers);
             Assert.Equal(new Dictionary<string, string> { { "page", "2" } }, merged.QueryParameters);
             Assert.Equal(RestSharp.Method.POST, child.MergeConfig(parent, OverrideOptions.All).Method);
+            Assert.Equal(child.Headers, child.MergeConfig(new DefaultRequestConfig(), OverrideOptions.Path).Headers);
         }
 
         [Fact]

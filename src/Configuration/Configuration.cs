@@ -32,17 +32,17 @@ namespace Fenbeno.Connectors.RestConnector.Configuration
                 Path = options.HasFlag(Path) ? self.Path : parent.Path,
                 PathParameters = options.HasFlag(Path) ? self.PathParameters : parent.PathParameters,
                 DataPath = options.HasFlag(DataPath) ? self.DataPath : parent.DataPath,
-                Headers = options.HasFlag(Headers) ? self.Headers : parent.Headers?.MergeLeft(self.Headers),
+                Headers = options.HasFlag(Headers) ? self.Headers : (parent.Headers?.MergeLeft(self.Headers) ?? self.Headers),
                 SkipCookieExtraction = parent.SkipCookieExtraction,
                 Cookies = parent.Cookies,
                 Timeout = parent.Timeout,
-                QueryParameters = options.HasFlag(QueryParameters) ? self.QueryParameters : parent.QueryParameters?.MergeLeft(self.QueryParameters),
+                QueryParameters = options.HasFlag(QueryParameters) ? self.QueryParameters : (parent.QueryParameters?.MergeLeft(self.QueryParameters) ?? self.QueryParameters),
                 ArrayQueryParameters =
-                    options.HasFlag(QueryParameters) ? self.ArrayQueryParameters : parent.ArrayQueryParameters?.MergeLeft(self.ArrayQueryParameters),
+                    options.HasFlag(QueryParameters) ? self.ArrayQueryParameters : (parent.ArrayQueryParameters?.MergeLeft(self.ArrayQueryParameters) ?? self.ArrayQueryParameters),
                 PostParameters =
-                    options.HasFlag(PostParameters) ? self.PostParameters : parent.PostParameters?.MergeLeft(self.PostParameters),
+                    options.HasFlag(PostParameters) ? self.PostParameters : (parent.PostParameters?.MergeLeft(self.PostParameters) ?? self.PostParameters),
                 ArrayPostParameters =
-                    options.HasFlag(PostParameters) ? self.ArrayPostParameters : parent.ArrayPostParameters?.MergeLeft(self.ArrayPostParameters),
+                    options.HasFlag(PostParameters) ? self.ArrayPostParameters : (parent.ArrayPostParameters?.MergeLeft(self.ArrayPostParameters) ?? self.ArrayPostParameters),
                 BodyConfiguration = options.HasFlag(Body) ? self.BodyConfiguration : parent.BodyConfiguration,
                 Body = options.HasFlag(Body) ? self.Body : parent.Body,
                 BodyXml = options.HasFlag(Body) ? self.BodyXml : parent.BodyXml,

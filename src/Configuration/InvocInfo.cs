@@ -59,8 +59,7 @@ namespace Fenbeno.Connectors.RestConnector.Configuration
             // checked builds.
             unchecked
             {
-                var hashCode = Target?.GetHashCode() ?? 0;
-                hashCode = (hashCode * 397) ^ (Method?.GetHashCode() ?? 0);
+                var hashCode = Method?.GetHashCode() ?? 0;
                 hashCode = (hashCode * 397) ^ Index;
                 hashCode = (hashCode * 397) ^ (Key?.GetHashCode() ?? 0);
                 return hashCode;
