@@ -174,9 +174,7 @@ namespace Fenbeno.Connectors.RestConnector
                     }
                     else
                     {
-                        // Here the alias is appended without brackets, unlike the supported branch
-                        // and the preview builder.
-                        sb.Append("null as ").Append(column.ColumnName);
+                        sb.Append("null as ").Append("[" + column.ColumnName + "]");
                     }
 
                     i++;

@@ -28,10 +28,10 @@ namespace Fenbeno.Connectors.RestConnector
         public MongodbAdapter(ConfigParser config)
         {
             Config = config;
-            // The database name is a hash of the provider, so adapters for the same provider share
-            // one database.
+            // The database name is a hash of the provider and a new id, so each adapter has a
+            // database of its own that it may drop.
             var mongodbUrl = $"{Base.Settings.MongodbConnectionString}:{Base.Settings.MongodbPort}";
-            DbName = GenerateDbName(Config.RestConfig.Settings.Provider);
+            DbName = GenerateDbName(Config.RestConfig.Settings.Provider + Guid.NewGuid());
             MaxDocs = Config.RestConfig.Settings.MaxDocs;
             StringColumnLength = Config.RestConfig.Settings.StringColumnLength;
             Mongodb = new MongodbHelper(mongodbUrl, DbName);
@@ -103,7 +103,7 @@ namespace Fenbeno.Connectors.RestConnector
             // Table lookup ignores case; First throws if no table matches.
             var actionConfig = Config.RestConfig.Tables.First(tc => tc.Name.Equals(actionName, StringComparison.OrdinalIgnoreCase));
             var fetchSize = rowCount > 0 ? rowCount : Config.RestConfig.Settings.FetchSize;
-            actionExecMap.TryGetValue(actionName, out RestRequestHandler actionExec);
+            actionExecMap.TryGetValue(actionConfig.Name, out RestRequestHandler actionExec);
 
             return await FetchTableDataToMongoDb(actionConfig, actionExec, action, default(CancellationToken), fetchSize);
         }

@@ -62,12 +62,12 @@ namespace RestConnector.Tests
         /// <summary>
         /// A connector on a config of the test's own, reading the local source.
         /// </summary>
-        private Connector Own(bool oauth2FileHasClient = true)
+        private Connector Own(bool oauth2FileHasClient = true, string provider = null)
         {
             var oauth2 = Path.Combine(Path.GetTempPath(), $"oauth2-{Guid.NewGuid():N}.json");
             File.WriteAllText(oauth2, oauth2FileHasClient ? "{ \"ClientId\": \"id\", \"ClientSecret\": \"secret\" }" : "{}");
             var config = Path.Combine(Path.GetTempPath(), $"connector-{Guid.NewGuid():N}.json");
-            File.WriteAllText(config, $@"{{ 'Settings': {{ 'Provider': 'own-{Guid.NewGuid():N}', 'OAuth2Config': '{oauth2}', 'IsAccumulativeSupported': true, 'MaxDocs': 4, 'FetchSize': 3 }},
+            File.WriteAllText(config, $@"{{ 'Settings': {{ 'Provider': '{provider ?? $"own-{Guid.NewGuid():N}"}', 'OAuth2Config': '{oauth2}', 'IsAccumulativeSupported': true, 'MaxDocs': 4, 'FetchSize': 3 }},
                 'Tables': [
                   {{ 'Name': 'Customers', 'Base': '{source.Uri}', 'Path': 'customers', 'DataPath': 'data', 'PagingConfig': {{ 'NextPageURL': 'next' }} }},
                   {{ 'Name': 'Orders', 'Base': '{source.Uri}', 'Path': 'orders', 'DataPath': 'orders', 'RelatedTables': [ 'Lines' ],
@@ -144,12 +144,20 @@ namespace RestConnector.Tests
         [Fact]
         public void ImportReadsAPagedTableAcrossChunks()
         {
-            var query = new Query { Table = "Customers", Columns = new List<ColumnSchema> { Column("name", 0), Column("id", 1, SqlDbType.Int) } };
+            var query = new Query { Table = "Customers", Columns = new List<ColumnSchema> { Column("name", 0), Column("id", 1, SqlDbType.Int), Column("no type", 2, SqlDbType.Variant) } };
 
             var rows = Import(Own(), Parameters("{}"), query);
 
-            Assert.Equal(Enumerable.Range(1, 7).Select(i => new object[] { $"c{i}", i }), rows);
+            Assert.Equal(Enumerable.Range(1, 7).Select(i => new object[] { $"c{i}", i, DBNull.Value }), rows);
             Assert.Equal(3, source.Requests.Count(r => r.StartsWith("GET /customers")));
+
+            // A connector of the same provider closing mid-import leaves this import's staged rows.
+            var reading = Own(provider: "shared");
+            reading.OpenQuery(Parameters("{}"), query);
+            Assert.True(reading.Read());
+            Own(provider: "shared").Close();
+            Assert.True(reading.MongodbAdapter.Mongodb.CollectionExists("Customers"));
+            reading.Close();
         }
 
         [Fact]
@@ -188,7 +196,7 @@ namespace RestConnector.Tests
         [Fact]
         public void ARelatedTableReadWithoutABuildSessionEndsWithItsLeadingTable()
         {
-            var query = new Query { Table = "Lines", Schema = "Orders", Columns = new List<ColumnSchema> { Column("sku", 0) } };
+            var query = new Query { Table = "Lines", Schema = "orders", Columns = new List<ColumnSchema> { Column("sku", 0) } };
 
             var import = System.Threading.Tasks.Task.Run(() => Import(Own(), Parameters("{}"), query));
 
