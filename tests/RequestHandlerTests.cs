@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
@@ -93,6 +94,24 @@ namespace RestConnector.Tests
                                  "{ \"col0\" : \"1\", \"col1\" : \"a\" }", "{ \"col0\" : \"2\", \"col1\" : \"b\" }",
                                  "{ \"id\" : \"1\" }", "{ \"id\" : \"2\" }" },
                 staged.Select(s => { s.Doc.Remove("_id"); return s.Doc.ToString(); }));
+        }
+
+        [Fact]
+        public async Task ASlowRequestStopsWhenItsTokenIsCancelled()
+        {
+            using var source = new TestSource((request, response) =>
+            {
+                Thread.Sleep(3000);
+                return "{ \"data\": [ { \"id\": 1 } ] }";
+            });
+            var handler = Handler($"{{ 'Tables': [ {{ 'Name': 'Orders', 'Base': '{source.Uri}', 'Path': 'orders', 'DataPath': 'data' }} ] }}", "Orders");
+            using var cancellation = new CancellationTokenSource(200);
+
+            var fetch = handler.ExecuteActionAsync(10, cancellation.Token);
+
+            Assert.False(fetch.IsCompleted);
+            await Assert.ThrowsAnyAsync<OperationCanceledException>(() => fetch);
+            Assert.Empty(staged);
         }
 
         [Fact]

@@ -46,12 +46,12 @@ namespace Fenbeno.Connectors.RestConnector.RestSharpImpl
             // work.
             if (!logger.IsDebugEnabled)
             {
-                return new HttpRestSharpResponse(await Task.FromResult(client.Execute(request)));
+                return new HttpRestSharpResponse(await client.ExecuteAsync(request, token));
             }
 
             var requestUri = client.BuildUri(request).AbsoluteUri;
             logger.Debug($"executing request: {requestUri}");
-            return new HttpRestSharpResponse(await Task.FromResult(client.Execute(request)));
+            return new HttpRestSharpResponse(await client.ExecuteAsync(request, token));
         }
         
         public void ConfigureHttpClient(IRequestConfig actionConfig)
