@@ -71,8 +71,17 @@ namespace Fenbeno.Connectors.RestConnector
             var cursor = Database.ListCollections(new ListCollectionsOptions {Filter = filter});
 
             // Creates the collection explicitly when it is missing; the list-then-create pair is
-            // not atomic, so two concurrent callers can both reach CreateCollection.
-            if (!cursor.Any()) Database.CreateCollection(collectionName);
+            // not atomic, so a create that finds it made by a concurrent caller is ignored.
+            if (!cursor.Any())
+            {
+                try
+                {
+                    Database.CreateCollection(collectionName);
+                }
+                catch (MongoCommandException e) when (e.CodeName == "NamespaceExists")
+                {
+                }
+            }
 
             return Database.GetCollection<BsonDocument>(collectionName);
         }

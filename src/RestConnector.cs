@@ -382,9 +382,8 @@ namespace Fenbeno.Connectors.RestConnector
                 var detectedVariables = Config.RestConfig.Tables
                     .Where(t => t.AccumulativeSettings != null)
                     .ToDictionary(t => t.Name, t => t.AccumulativeSettings.DefaultValue);
-                // Add throws when the key already exists, so this must run once per parameter
-                // dictionary.
-                restParameters.Add("accumulative", detectedVariables);
+                // Set by key, so a dictionary kept from an earlier open is overwritten.
+                restParameters["accumulative"] = detectedVariables;
                 log.Debug($"{tag}: ExtractAccumulativeParameters - Metadata API is using (accumulative tables count is {detectedVariables.Count}).");
                 return;
             }
@@ -407,7 +406,7 @@ namespace Fenbeno.Connectors.RestConnector
                     throw new Exception($"Default accumulative value for '{actionConfig.Name}' table is not provided.");
                 }
 
-                restParameters.Add("accumulative", accumulativeSettings.DefaultValue);
+                restParameters["accumulative"] = accumulativeSettings.DefaultValue;
                 log.Debug($"{tag}: ExtractAccumulativeParameters - Query API is using (WhereColumn not provided). Default value is using: {accumulativeSettings.DefaultValue}.");
 
                 return;
@@ -448,7 +447,7 @@ namespace Fenbeno.Connectors.RestConnector
                     var dateTimeValue = queryParams.ExpectedValueTimeStamp ?? DateTime.MinValue;
                     accumulativeValue =
                         string.IsNullOrEmpty(accumulativeSettings.DateTimeFormat) ? dateTimeValue.ToString(System.Globalization.CultureInfo.InvariantCulture) :
-                        accumulativeSettings.DateTimeFormat.Equals("UNIX", StringComparison.OrdinalIgnoreCase) ? ((int)dateTimeValue.Subtract(new DateTime(1970, 1, 1).ToUniversalTime()).TotalSeconds).ToString() :
+                        accumulativeSettings.DateTimeFormat.Equals("UNIX", StringComparison.OrdinalIgnoreCase) ? ((int)dateTimeValue.Subtract(new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalSeconds).ToString() :
                         dateTimeValue.ToString(accumulativeSettings.DateTimeFormat, System.Globalization.CultureInfo.InvariantCulture);
                     break;
             }
@@ -461,7 +460,7 @@ namespace Fenbeno.Connectors.RestConnector
 
             log.Debug($"{tag}: ExtractAccumulativeParameters - Query API is using. Accumulative value is '{accumulativeValue}'.");
 
-            restParameters.Add("accumulative", accumulativeValue);
+            restParameters["accumulative"] = accumulativeValue;
         }
 
         private void CreateOAuth2Client()

@@ -103,10 +103,10 @@ namespace Fenbeno.Connectors.RestConnector.Configuration
 
         public static bool HandleMatch(string str, object invocationTarget, out string result)
         {
-            var match = RegExConstants.ParameterRegex.Match(str);
+            var match = RegExConstants.ParameterRegex.Match(str ?? string.Empty);
             if (!match.Success)
             {
-                return TryEvaluateExpression(str, out result);
+                return TryEvaluateExpression(str ?? string.Empty, out result);
             }
 
             var position = 0;
