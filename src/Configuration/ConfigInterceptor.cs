@@ -103,10 +103,11 @@ namespace Fenbeno.Connectors.RestConnector.Configuration
 
         public static bool HandleMatch(string str, object invocationTarget, out string result)
         {
-            var match = RegExConstants.ParameterRegex.Match(str ?? string.Empty);
+            str = str ?? string.Empty;
+            var match = RegExConstants.ParameterRegex.Match(str);
             if (!match.Success)
             {
-                return TryEvaluateExpression(str ?? string.Empty, out result);
+                return TryEvaluateExpression(str, out result);
             }
 
             var position = 0;

@@ -32,17 +32,17 @@ namespace Fenbeno.Connectors.RestConnector.Configuration
                 Path = options.HasFlag(Path) ? self.Path : parent.Path,
                 PathParameters = options.HasFlag(Path) ? self.PathParameters : parent.PathParameters,
                 DataPath = options.HasFlag(DataPath) ? self.DataPath : parent.DataPath,
-                Headers = options.HasFlag(Headers) ? self.Headers : (parent.Headers?.MergeLeft(self.Headers) ?? self.Headers),
+                Headers = options.HasFlag(Headers) ? self.Headers : parent.Headers.MergeLeft(self.Headers),
                 SkipCookieExtraction = parent.SkipCookieExtraction,
                 Cookies = parent.Cookies,
                 Timeout = parent.Timeout,
-                QueryParameters = options.HasFlag(QueryParameters) ? self.QueryParameters : (parent.QueryParameters?.MergeLeft(self.QueryParameters) ?? self.QueryParameters),
+                QueryParameters = options.HasFlag(QueryParameters) ? self.QueryParameters : parent.QueryParameters.MergeLeft(self.QueryParameters),
                 ArrayQueryParameters =
-                    options.HasFlag(QueryParameters) ? self.ArrayQueryParameters : (parent.ArrayQueryParameters?.MergeLeft(self.ArrayQueryParameters) ?? self.ArrayQueryParameters),
+                    options.HasFlag(QueryParameters) ? self.ArrayQueryParameters : parent.ArrayQueryParameters.MergeLeft(self.ArrayQueryParameters),
                 PostParameters =
-                    options.HasFlag(PostParameters) ? self.PostParameters : (parent.PostParameters?.MergeLeft(self.PostParameters) ?? self.PostParameters),
+                    options.HasFlag(PostParameters) ? self.PostParameters : parent.PostParameters.MergeLeft(self.PostParameters),
                 ArrayPostParameters =
-                    options.HasFlag(PostParameters) ? self.ArrayPostParameters : (parent.ArrayPostParameters?.MergeLeft(self.ArrayPostParameters) ?? self.ArrayPostParameters),
+                    options.HasFlag(PostParameters) ? self.ArrayPostParameters : parent.ArrayPostParameters.MergeLeft(self.ArrayPostParameters),
                 BodyConfiguration = options.HasFlag(Body) ? self.BodyConfiguration : parent.BodyConfiguration,
                 Body = options.HasFlag(Body) ? self.Body : parent.Body,
                 BodyXml = options.HasFlag(Body) ? self.BodyXml : parent.BodyXml,
@@ -53,15 +53,15 @@ namespace Fenbeno.Connectors.RestConnector.Configuration
 
         /// <summary>
         /// Returns a new dictionary holding me's pairs overlaid by other's, so other wins on
-        /// duplicate keys. For example, {a:1,b:2} merged with {b:3} gives {a:1,b:3}. A null other
-        /// counts as empty. Values are shared, not cloned.
+        /// duplicate keys. For example, {a:1,b:2} merged with {b:3} gives {a:1,b:3}. A null me or
+        /// other counts as empty. Values are shared, not cloned.
         /// </summary>
         private static IDictionary<TKey, TVal> MergeLeft<TKey, TVal>(this IDictionary<TKey, TVal> me, IDictionary<TKey, TVal> other)
         {
             var result = new Dictionary<TKey, TVal>();
             var rightObject = other ?? new Dictionary<TKey, TVal>();
             // Order matters: the later dictionary's writes overwrite the earlier ones.
-            var dictionaryOrder = new List<IDictionary<TKey, TVal>> { me, rightObject };
+            var dictionaryOrder = new List<IDictionary<TKey, TVal>> { me ?? new Dictionary<TKey, TVal>(), rightObject };
             foreach (var dictionary in dictionaryOrder)
             {
                 foreach (var pair in dictionary)
