@@ -15,7 +15,7 @@ namespace Fenbeno.Connectors.RestConnector
     /// </summary>
     public class DataReaderWrapper : IDataReader
     {
-        private readonly IDataReader innnerDataReader;
+        private readonly IDataReader innerDataReader;
         private readonly DataTable dataTable;
         /// <summary>
         /// The identity mapping applies when no real column list is given, so schema position i is
@@ -25,7 +25,7 @@ namespace Fenbeno.Connectors.RestConnector
 
         public DataReaderWrapper(string table, IDataReader dataReader, IList<ColumnSchema> columns)
         {
-            innnerDataReader = dataReader;
+            innerDataReader = dataReader;
             FieldCount = columns.Count;
 
             dataTable = new DataTable(table);
@@ -67,7 +67,7 @@ namespace Fenbeno.Connectors.RestConnector
         public void Dispose()
         {
             dataTable?.Dispose();
-            innnerDataReader.Dispose();
+            innerDataReader.Dispose();
         }
 
         public string GetName(int i)
@@ -93,15 +93,15 @@ namespace Fenbeno.Connectors.RestConnector
                 return null;
             }
 
-            return innnerDataReader.GetValue(ind);
+            return innerDataReader.GetValue(ind);
         }
 
         public int GetValues(object[] values)
         {
             // The buffer is sized to the inner reader's width, because mapped indexes point into
             // the inner row, not the schema row.
-            object[] data = new object[innnerDataReader.FieldCount];
-            innnerDataReader.GetValues(data);
+            object[] data = new object[innerDataReader.FieldCount];
+            innerDataReader.GetValues(data);
 
             for (int i = 0; i < FieldCount; i++)
             {
@@ -129,7 +129,7 @@ namespace Fenbeno.Connectors.RestConnector
                 return false;
             }
 
-            return innnerDataReader.GetBoolean(ind);
+            return innerDataReader.GetBoolean(ind);
         }
 
         public byte GetByte(int i)
@@ -140,7 +140,7 @@ namespace Fenbeno.Connectors.RestConnector
                 return byte.MinValue;
             }
 
-            return innnerDataReader.GetByte(ind);
+            return innerDataReader.GetByte(ind);
         }
 
         public long GetBytes(int i, long fieldOffset, byte[] buffer, int bufferoffset, int length)
@@ -151,7 +151,7 @@ namespace Fenbeno.Connectors.RestConnector
                 return 0;
             }
 
-            return innnerDataReader.GetBytes(ind, fieldOffset, buffer, bufferoffset, length);
+            return innerDataReader.GetBytes(ind, fieldOffset, buffer, bufferoffset, length);
         }
 
         public char GetChar(int i)
@@ -162,7 +162,7 @@ namespace Fenbeno.Connectors.RestConnector
                 return char.MinValue;
             }
 
-            return innnerDataReader.GetChar(ind);
+            return innerDataReader.GetChar(ind);
         }
 
         public long GetChars(int i, long fieldoffset, char[] buffer, int bufferoffset, int length)
@@ -173,7 +173,7 @@ namespace Fenbeno.Connectors.RestConnector
                 return 0;
             }
 
-            return innnerDataReader.GetChars(ind, fieldoffset, buffer, bufferoffset, length);
+            return innerDataReader.GetChars(ind, fieldoffset, buffer, bufferoffset, length);
         }
 
         public Guid GetGuid(int i)
@@ -184,7 +184,7 @@ namespace Fenbeno.Connectors.RestConnector
                 return Guid.Empty;
             }
 
-            return innnerDataReader.GetGuid(ind);
+            return innerDataReader.GetGuid(ind);
         }
 
         public short GetInt16(int i)
@@ -195,7 +195,7 @@ namespace Fenbeno.Connectors.RestConnector
                 return 0;
             }
 
-            return innnerDataReader.GetInt16(ind);
+            return innerDataReader.GetInt16(ind);
         }
 
         public int GetInt32(int i)
@@ -206,7 +206,7 @@ namespace Fenbeno.Connectors.RestConnector
                 return 0;
             }
 
-            return innnerDataReader.GetInt32(ind);
+            return innerDataReader.GetInt32(ind);
         }
 
         public long GetInt64(int i)
@@ -217,7 +217,7 @@ namespace Fenbeno.Connectors.RestConnector
                 return 0;
             }
 
-            return innnerDataReader.GetInt64(ind);
+            return innerDataReader.GetInt64(ind);
         }
 
         public float GetFloat(int i)
@@ -228,7 +228,7 @@ namespace Fenbeno.Connectors.RestConnector
                 return 0;
             }
 
-            return innnerDataReader.GetFloat(ind);
+            return innerDataReader.GetFloat(ind);
         }
 
         public double GetDouble(int i)
@@ -239,7 +239,7 @@ namespace Fenbeno.Connectors.RestConnector
                 return 0;
             }
 
-            return innnerDataReader.GetDouble(ind);
+            return innerDataReader.GetDouble(ind);
         }
 
         public string GetString(int i)
@@ -252,12 +252,12 @@ namespace Fenbeno.Connectors.RestConnector
 
             // Non-string inner values are turned into text with ToString; a null value gives null,
             // not an empty string.
-            if (innnerDataReader.GetFieldType(ind) == typeof(string))
+            if (innerDataReader.GetFieldType(ind) == typeof(string))
             {
-                return innnerDataReader.GetString(ind);
+                return innerDataReader.GetString(ind);
             }
 
-            return innnerDataReader.GetValue(ind)?.ToString();
+            return innerDataReader.GetValue(ind)?.ToString();
         }
 
         public decimal GetDecimal(int i)
@@ -268,7 +268,7 @@ namespace Fenbeno.Connectors.RestConnector
                 return decimal.Zero;
             }
 
-            return innnerDataReader.GetDecimal(ind);
+            return innerDataReader.GetDecimal(ind);
         }
 
         public DateTime GetDateTime(int i)
@@ -283,7 +283,7 @@ namespace Fenbeno.Connectors.RestConnector
             // yyyy-MM-ddTHH:mm:ss as local time, for example 2020-01-31T13:05:00.
             if (dataTable.Columns[i].DataType == typeof(DateTime))
             {
-                if (innnerDataReader[ind] is string str)
+                if (innerDataReader[ind] is string str)
                 {
                     if(DateTime.TryParseExact(str, "yyyy-MM-ddTHH:mm:ss", null, DateTimeStyles.AssumeLocal, out DateTime res ))
                     {
@@ -292,7 +292,7 @@ namespace Fenbeno.Connectors.RestConnector
                 }
             }
             // Text in any other form falls through to the inner GetDateTime.
-            return innnerDataReader.GetDateTime(ind);
+            return innerDataReader.GetDateTime(ind);
         }
 
         public IDataReader GetData(int i)
@@ -303,7 +303,7 @@ namespace Fenbeno.Connectors.RestConnector
                 return null;
             }
 
-            return innnerDataReader.GetData(ind);
+            return innerDataReader.GetData(ind);
         }
 
         public bool IsDBNull(int i)
@@ -316,7 +316,7 @@ namespace Fenbeno.Connectors.RestConnector
                 return true;
             }
 
-            return innnerDataReader.IsDBNull(ind);
+            return innerDataReader.IsDBNull(ind);
         }
 
         public int FieldCount { get; }
@@ -331,7 +331,7 @@ namespace Fenbeno.Connectors.RestConnector
                     return null;
                 }
 
-                return innnerDataReader?[ind];
+                return innerDataReader?[ind];
             }
         }
 
@@ -345,13 +345,13 @@ namespace Fenbeno.Connectors.RestConnector
                     return null;
                 }
 
-                return innnerDataReader?[ind];
+                return innerDataReader?[ind];
             }
         }
 
         public void Close()
         {
-            innnerDataReader.Close();
+            innerDataReader.Close();
         }
 
         public DataTable GetSchemaTable()
@@ -363,18 +363,18 @@ namespace Fenbeno.Connectors.RestConnector
 
         public bool NextResult()
         {
-            return innnerDataReader.NextResult();
+            return innerDataReader.NextResult();
         }
 
         public bool Read()
         {
-            return innnerDataReader.Read();
+            return innerDataReader.Read();
         }
 
-        public int Depth => innnerDataReader.Depth;
+        public int Depth => innerDataReader.Depth;
 
-        public bool IsClosed => innnerDataReader.IsClosed;
+        public bool IsClosed => innerDataReader.IsClosed;
 
-        public int RecordsAffected => innnerDataReader.RecordsAffected;
+        public int RecordsAffected => innerDataReader.RecordsAffected;
     }
 }

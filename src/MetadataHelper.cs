@@ -49,9 +49,9 @@ namespace Fenbeno.Connectors.RestConnector
 				}
 
 				// Find Parent
-				var parnet = result.FirstOrDefault(t => t.TableName.Equals(parentTable, StringComparison.OrdinalIgnoreCase));
-				if (parnet != null)
-					tbl.SchemaName = string.IsNullOrWhiteSpace(parnet.SchemaName) ? parnet.TableName : parnet.SchemaName;
+				var parent = result.FirstOrDefault(t => t.TableName.Equals(parentTable, StringComparison.OrdinalIgnoreCase));
+				if (parent != null)
+					tbl.SchemaName = string.IsNullOrWhiteSpace(parent.SchemaName) ? parent.TableName : parent.SchemaName;
 			}
 			return result;
 		}

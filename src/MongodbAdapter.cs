@@ -37,7 +37,7 @@ namespace Fenbeno.Connectors.RestConnector
             Mongodb = new MongodbHelper(mongodbUrl, DbName);
         }
 
-        public void SetDdName(string dbName)
+        public void SetDbName(string dbName)
         {
             DbName = dbName;
             Mongodb.SetDbName(dbName);

@@ -18,7 +18,7 @@ namespace Fenbeno.Connectors.RestConnector
         private bool CreateCommand(string sql, string lastId)
         {
             var retry = Policy<bool>.Handle<OdbcException>().Retry(2, (result, attempt) => log.Debug($"CreateCommand: attempt {attempt} failed: {result.Exception.Message}"));
-            var fallback = Policy<bool>.Handle<OdbcException>(ex => innnerDataReader != null).Fallback(false);
+            var fallback = Policy<bool>.Handle<OdbcException>(ex => innerDataReader != null).Fallback(false);
 
             return fallback.Wrap(retry).Execute(() =>
             {
@@ -27,9 +27,9 @@ namespace Fenbeno.Connectors.RestConnector
                 newCommand.CommandTimeout = queryTimeout;
                 var newReader = newCommand.ExecuteReader();
 
-                innnerDataReader?.Dispose();
+                innerDataReader?.Dispose();
                 command?.Dispose();
-                innnerDataReader = newReader;
+                innerDataReader = newReader;
                 command = newCommand;
                 return true;
             });

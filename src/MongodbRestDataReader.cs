@@ -14,7 +14,7 @@ namespace Fenbeno.Connectors.RestConnector
 {
     public sealed partial class MongodbRestDataReader : IDataReader
     {
-        private IDataReader innnerDataReader;
+        private IDataReader innerDataReader;
         private readonly MongodbAdapter mongodbAdapter;
         private readonly string tableName;
         private IDbCommand command;
@@ -22,7 +22,7 @@ namespace Fenbeno.Connectors.RestConnector
         private readonly string sqlText;
         private readonly int queryTimeout;
         private readonly Base.Query query;
-        private int readcount;
+        private int readCount;
 
         public MongodbRestDataReader(DbConnection connection, string sql, Base.Query query, MongodbAdapter mongodb)
         {
@@ -76,150 +76,150 @@ namespace Fenbeno.Connectors.RestConnector
             return mongodbAdapter.Mongodb.GetMaxId(tableName)?.ToLower();
         }
 
-        public int Depth => innnerDataReader.Depth;
+        public int Depth => innerDataReader.Depth;
 
         public bool IsClosed { get; private set; }
 
-        public int RecordsAffected => innnerDataReader.RecordsAffected;
+        public int RecordsAffected => innerDataReader.RecordsAffected;
 
         public void Dispose()
         {
             // Only the last inner reader and command are disposed here; earlier ones are replaced
             // inside CreateCommand.
-            innnerDataReader.Dispose();
+            innerDataReader.Dispose();
             command?.Dispose();
             IsClosed = true;
         }
 
         public string GetName(int i)
         {
-            return innnerDataReader.GetName(i);
+            return innerDataReader.GetName(i);
         }
 
         public string GetDataTypeName(int i)
         {
-            return innnerDataReader.GetDataTypeName(i);
+            return innerDataReader.GetDataTypeName(i);
         }
 
         public Type GetFieldType(int i)
         {
-            return innnerDataReader.GetFieldType(i);
+            return innerDataReader.GetFieldType(i);
         }
 
         public object GetValue(int i)
         {
-            return innnerDataReader.GetValue(i);
+            return innerDataReader.GetValue(i);
         }
 
         public int GetValues(object[] values)
         {
-            return innnerDataReader.GetValues(values);
+            return innerDataReader.GetValues(values);
         }
 
         public int GetOrdinal(string name)
         {
-            return innnerDataReader.GetOrdinal(name);
+            return innerDataReader.GetOrdinal(name);
         }
 
         public bool GetBoolean(int i)
         {
-            return innnerDataReader.GetBoolean(i);
+            return innerDataReader.GetBoolean(i);
         }
 
         public byte GetByte(int i)
         {
-            return innnerDataReader.GetByte(i);
+            return innerDataReader.GetByte(i);
         }
 
         public long GetBytes(int i, long fieldOffset, byte[] buffer, int bufferoffset, int length)
         {
-            return innnerDataReader.GetBytes(i, fieldOffset, buffer, bufferoffset, length);
+            return innerDataReader.GetBytes(i, fieldOffset, buffer, bufferoffset, length);
         }
 
         public char GetChar(int i)
         {
-            return innnerDataReader.GetChar(i);
+            return innerDataReader.GetChar(i);
         }
 
         public long GetChars(int i, long fieldoffset, char[] buffer, int bufferoffset, int length)
         {
-            return innnerDataReader.GetChars(i, fieldoffset, buffer, bufferoffset, length);
+            return innerDataReader.GetChars(i, fieldoffset, buffer, bufferoffset, length);
         }
 
         public Guid GetGuid(int i)
         {
-            return innnerDataReader.GetGuid(i);
+            return innerDataReader.GetGuid(i);
         }
 
         public short GetInt16(int i)
         {
-            return innnerDataReader.GetInt16(i);
+            return innerDataReader.GetInt16(i);
         }
 
         public int GetInt32(int i)
         {
-            return innnerDataReader.GetInt32(i);
+            return innerDataReader.GetInt32(i);
         }
 
         public long GetInt64(int i)
         {
-            return innnerDataReader.GetInt64(i);
+            return innerDataReader.GetInt64(i);
         }
 
         public float GetFloat(int i)
         {
-            return innnerDataReader.GetFloat(i);
+            return innerDataReader.GetFloat(i);
         }
 
         public double GetDouble(int i)
         {
-            return innnerDataReader.GetDouble(i);
+            return innerDataReader.GetDouble(i);
         }
 
         public string GetString(int i)
         {
-            return innnerDataReader.GetString(i);
+            return innerDataReader.GetString(i);
         }
 
         public decimal GetDecimal(int i)
         {
-            return innnerDataReader.GetDecimal(i);
+            return innerDataReader.GetDecimal(i);
         }
 
         public DateTime GetDateTime(int i)
         {
-            return innnerDataReader.GetDateTime(i);
+            return innerDataReader.GetDateTime(i);
         }
 
         public IDataReader GetData(int i)
         {
-            return innnerDataReader.GetData(i);
+            return innerDataReader.GetData(i);
         }
 
         public bool IsDBNull(int i)
         {
-            return innnerDataReader.IsDBNull(i);
+            return innerDataReader.IsDBNull(i);
         }
 
-        public int FieldCount => innnerDataReader.FieldCount;
+        public int FieldCount => innerDataReader.FieldCount;
 
-        object IDataRecord.this[int i] => innnerDataReader[i];
+        object IDataRecord.this[int i] => innerDataReader[i];
 
-        object IDataRecord.this[string name] => innnerDataReader[name];
+        object IDataRecord.this[string name] => innerDataReader[name];
 
         public void Close()
         {
-            innnerDataReader.Close();
+            innerDataReader.Close();
         }
 
         public DataTable GetSchemaTable()
         {
-            return innnerDataReader.GetSchemaTable();
+            return innerDataReader.GetSchemaTable();
         }
 
         public bool NextResult()
         {
-            return innnerDataReader.NextResult();
+            return innerDataReader.NextResult();
         }
 
         /// <summary>
@@ -231,16 +231,16 @@ namespace Fenbeno.Connectors.RestConnector
         {
             // Rows already staged are served first; only when the current reader runs dry is
             // another chunk pulled from the source.
-            if (innnerDataReader.Read())
+            if (innerDataReader.Read())
             {
-                readcount++;
+                readCount++;
                 return true;
             }
 
             var res = FetchMoreData();
             if (res)
             {
-                readcount++;
+                readCount++;
             }
 
             return res;
@@ -294,7 +294,7 @@ namespace Fenbeno.Connectors.RestConnector
                 // createResult is true when CreateCommand reports failure.
                 var createResult = !CreateCommand(sqlText, lastId);
 
-                readRes = innnerDataReader.Read();
+                readRes = innerDataReader.Read();
                 // The loop repeats only while the source still returns true and either the command
                 // could not be created or the new reader had no row, so an exhausted source ends
                 // it even with nothing read.

@@ -252,7 +252,7 @@ namespace Fenbeno.Connectors.RestConnector
             // for metadata requests
             if (query == null)
             {
-                MongodbAdapter.SetDdName(Guid.NewGuid().ToString());
+                MongodbAdapter.SetDbName(Guid.NewGuid().ToString());
             }
 
             // A build session id is passed only for data queries; metadata runs with none.

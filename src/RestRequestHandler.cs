@@ -489,8 +489,8 @@ namespace Fenbeno.Connectors.RestConnector
         private static Policy<bool> GetRetryPolicy(string policyName)
         {
             // Allow to retry upon error.
-            // Need to return true if succeded
-            // false if thould be retried
+            // Need to return true if succeeded
+            // false if should be retried
             // and exception if there's action required.
             return RestExecutionContext.Current.CreateRetryPolicy<bool>(policyName, logger);
         }
@@ -532,8 +532,8 @@ namespace Fenbeno.Connectors.RestConnector
 
             var result = jsonValueCode?.ToString();
 
-            // 3. Does action was succeded.
-            if (Succeded(status, result))
+            // 3. Does action was succeeded.
+            if (Succeeded(status, result))
             {
                 return true;
             }
@@ -605,7 +605,7 @@ namespace Fenbeno.Connectors.RestConnector
             logger.Debug($"CheckForStatusInContext : {error}");
             var result = jsonValueCode?.ToString();
 
-            if (Succeded(status, result))
+            if (Succeeded(status, result))
             {
                 return true;
             }
@@ -667,7 +667,7 @@ namespace Fenbeno.Connectors.RestConnector
         /// A true/false result decides directly; otherwise success means a case-insensitive match
         /// with a configured success value. A missing or blank status is never success.
         /// </summary>
-        private static bool Succeded(Status actionStatus, string result)
+        private static bool Succeeded(Status actionStatus, string result)
         {
             if (string.IsNullOrWhiteSpace(result)) return false;
 

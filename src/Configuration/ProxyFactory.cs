@@ -55,7 +55,7 @@ namespace Fenbeno.Connectors.RestConnector.Configuration
             // always built afresh.
             LoadAssemblyIntoCache();
             var generator = new ProxyGenerator(new DefaultProxyBuilder(scope));
-            CreateAddDomainUnloadHook();
+            CreateAppDomainUnloadHook();
             return generator;
         }
 
@@ -79,7 +79,7 @@ namespace Fenbeno.Connectors.RestConnector.Configuration
             if (assemblyRef == null) return;
         }
 
-        private void CreateAddDomainUnloadHook()
+        private void CreateAppDomainUnloadHook()
         {
             // Only makes sure the dynamic directory exists. Failures are logged and swallowed, so
             // unloading carries on.

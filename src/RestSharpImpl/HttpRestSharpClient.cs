@@ -120,15 +120,15 @@ namespace Fenbeno.Connectors.RestConnector.RestSharpImpl
         /// </summary>
         private static CookieContainer PrepareCookies(string cookies, string domain)
         {
-            var splited = cookies.Split('=');
-            if (splited.Length != 2)
+            var parts = cookies.Split('=');
+            if (parts.Length != 2)
             {
                 logger.Warn("cookie formate is not support, expected `$key=$value` pair.");
                 return null;
             }
 
             var container = new CookieContainer();
-            container.Add(new Cookie(splited[0], splited[1]) {Domain = domain});
+            container.Add(new Cookie(parts[0], parts[1]) {Domain = domain});
             return container;
         }
 
