@@ -45,9 +45,9 @@ namespace Fenbeno.Connectors.RestConnector
             {
                 // Names are matched by exact, case-sensitive Equals; SingleOrDefault throws if two
                 // real columns share a name.
-                var f = realColumns.SingleOrDefault(c => c.ColumnName.Equals(col.ColumnName));
+                var realColumn = realColumns.SingleOrDefault(c => c.ColumnName.Equals(col.ColumnName));
                 // -1 marks a schema column that the inner reader does not have.
-                columnsMapper[col.ColumnOrder] = f?.ColumnOrder ?? -1;
+                columnsMapper[col.ColumnOrder] = realColumn?.ColumnOrder ?? -1;
             }
 
             getColumnIndex = i => columnsMapper[i];

@@ -91,25 +91,25 @@ namespace Fenbeno.Connectors.RestConnector
 			}
 			else
 			{
-				DataTable table1;
+				DataTable schemaTable;
 				using (var cmd = connection.CreateCommand())
 				{
 					cmd.CommandText = $"SELECT * FROM ({sql}) as s";
 					cmd.Prepare();
 					// SchemaOnly returns column descriptions without fetching rows.
-					using (var reader1 = cmd.ExecuteReader(CommandBehavior.SchemaOnly))
+					using (var reader = cmd.ExecuteReader(CommandBehavior.SchemaOnly))
 					{
-						table1 = reader1.GetSchemaTable();
+						schemaTable = reader.GetSchemaTable();
 						// An empty schema is raised as an error rather than returning a table with
 						// no columns.
-						if (table1?.Rows == null || table1.Rows.Count==0)
+						if (schemaTable?.Rows == null || schemaTable.Rows.Count==0)
 						{
 							throw new Exception($"Couldn't retrieve columns schema for table '{tableName}'.");
 						}
 					}
 				}
 				table.Columns = new List<ColumnSchema>();
-				table.Columns.AddRange(table1.Rows.Cast<DataRow>()
+				table.Columns.AddRange(schemaTable.Rows.Cast<DataRow>()
 					.Select(row => new {row, order = (int) row[SchemaTableColumn.ColumnOrdinal]})
 					.OrderBy(c => c.order)
 					.Select(c =>

@@ -78,11 +78,11 @@ namespace Fenbeno.Connectors.RestConnector
                     // logged and not treated as failures.
                     cancellationTokenSource.Cancel();
 
-                    var euex = HandleException(ex);
+                    var error = HandleException(ex);
                     // Only the first error is kept and thrown, after every task has been awaited.
                     if(finalException == null)
                     {
-                        finalException = euex;
+                        finalException = error;
                     }
                 }
             }

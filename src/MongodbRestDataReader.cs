@@ -291,14 +291,13 @@ namespace Fenbeno.Connectors.RestConnector
                 // because rowCount is zero.
                 var fetchRes = mongodbAdapter.FetchActionData(tableName, 0).Result;
 
-                // createResult is true when CreateCommand reports failure.
-                var createResult = !CreateCommand(sqlText, lastId);
+                var createFailed = !CreateCommand(sqlText, lastId);
 
                 readRes = innerDataReader.Read();
                 // The loop repeats only while the source still returns true and either the command
                 // could not be created or the new reader had no row, so an exhausted source ends
                 // it even with nothing read.
-                cont = fetchRes && (createResult || !readRes);
+                cont = fetchRes && (createFailed || !readRes);
             } while (cont);
 
             return readRes;

@@ -35,8 +35,8 @@ namespace Fenbeno.Connectors.RestConnector
 		public override List<TableSchema> GetAllTablesSchema()
 		{
 			var dataTables = base.GetAllTablesSchema();
-			List<TableSchema> res2 = MetadataHelper.GetAllTablesSchema(dynamicConnection, config);
-			foreach (var table in res2)
+			List<TableSchema> dynamicTables = MetadataHelper.GetAllTablesSchema(dynamicConnection, config);
+			foreach (var table in dynamicTables)
 				if (!dataTables.Any(t => t.TableName.Equals(table.TableName) && t.SchemaName.Equals(table.SchemaName)))
 					dataTables.Add(table);
 			return dataTables;

@@ -399,15 +399,15 @@ namespace Fenbeno.Connectors.RestConnector
         /// Paging by a next page URL taken from the reply wins over the configured
         /// NextPage/NextToken; returns false to stop paging.
         /// </summary>
-        private bool GetNext(BsonDocument resultJToken)
+        private bool GetNext(BsonDocument resultDocument)
         {
             var nextPageUrl = actionConfig.PagingConfig.NextPageUrl;
             if (!string.IsNullOrWhiteSpace(nextPageUrl))
             {
-                if (resultJToken.BsonType != BsonType.Document)
+                if (resultDocument.BsonType != BsonType.Document)
                     throw new NotSupportedException();
-                var jPageUrlValue = GetJsonValueByPath(nextPageUrl, resultJToken);
-                var nextUri = jPageUrlValue == null || jPageUrlValue.BsonType == BsonType.Null ? null : jPageUrlValue.AsString;
+                var pageUrlValue = GetJsonValueByPath(nextPageUrl, resultDocument);
+                var nextUri = pageUrlValue == null || pageUrlValue.BsonType == BsonType.Null ? null : pageUrlValue.AsString;
                 if (string.IsNullOrWhiteSpace(nextUri))
                 {
                     return false;
@@ -415,7 +415,7 @@ namespace Fenbeno.Connectors.RestConnector
 
                 client.ConfigureHttpClient(actionConfig, nextUri);
 
-                var proceed = jPageUrlValue.BsonType != BsonType.Null && !string.IsNullOrWhiteSpace(nextUri);
+                var proceed = pageUrlValue.BsonType != BsonType.Null && !string.IsNullOrWhiteSpace(nextUri);
                 logger.Debug($"GetNext: nextPageUrl = {nextPageUrl} , proceed = {proceed} , nextUri = {nextUri}");
                 return proceed;
             }
@@ -689,11 +689,11 @@ namespace Fenbeno.Connectors.RestConnector
         /// The reply is always a document, so with an empty DataPath the array check always fails
         /// and this throws; callers reach it only when paging is configured.
         /// </summary>
-        private static BsonValue GetData(ActionConfig actionConfig, BsonDocument resultJToken)
+        private static BsonValue GetData(ActionConfig actionConfig, BsonDocument resultDocument)
         {
             if (string.IsNullOrEmpty(actionConfig.DataPath))
             {
-                if (resultJToken.BsonType != BsonType.Array)
+                if (resultDocument.BsonType != BsonType.Array)
                 {
                     var error = $"Action {actionConfig.Name}: Wrong data returned." +
                             $"Only json array is suported when DataPath has value. DataPath = {actionConfig.DataPath}";
@@ -702,11 +702,11 @@ namespace Fenbeno.Connectors.RestConnector
                     throw new NotSupportedException(error);
                 }
                 
-                return resultJToken;
+                return resultDocument;
             }
 
-            if (resultJToken.BsonType == BsonType.Document)
-                return GetJsonValueByPath(actionConfig.DataPath, resultJToken);
+            if (resultDocument.BsonType == BsonType.Document)
+                return GetJsonValueByPath(actionConfig.DataPath, resultDocument);
 
             {
                 var error = $"Action {actionConfig.Name}: Wrong data returned." +
@@ -830,17 +830,17 @@ namespace Fenbeno.Connectors.RestConnector
         /// Returns the linked table whose combined name "&lt;action&gt;_&lt;table&gt;" is the
         /// current table, only when this action is the current schema; otherwise null.
         /// </summary>
-        private static LinkedTable IsParentForCurrentLinkedTable(ActionConfig actionCfg)
+        private static LinkedTable FindCurrentLinkedTable(ActionConfig actionCfg)
         {
             if (!actionCfg.Name.Equals(RestExecutionContext.Current.CurrentSchema, StringComparison.OrdinalIgnoreCase))
             {
                 return null;
             }
 
-            var currentSchemaFlatAction = actionCfg.Transformation?.LinkedTables;
+            var linkedTables = actionCfg.Transformation?.LinkedTables;
             // this table has linked table and we are executing that lnked table.
-            return currentSchemaFlatAction != null && currentSchemaFlatAction.Count > 0
-                ? currentSchemaFlatAction.FirstOrDefault(
+            return linkedTables != null && linkedTables.Count > 0
+                ? linkedTables.FirstOrDefault(
                     t => $"{actionCfg.Name}_{t.Name}".Equals(RestExecutionContext.Current.CurrentTable,
                         StringComparison.OrdinalIgnoreCase))
                 : null;
@@ -900,7 +900,7 @@ namespace Fenbeno.Connectors.RestConnector
             if (RestExecutionContext.Current.BuildContext == null)
             {
                 // this table has linked table and we are executing that lnked table.
-                var current = IsParentForCurrentLinkedTable(actConfig);
+                var current = FindCurrentLinkedTable(actConfig);
                 if (current is not null)
                 {
                     transformer.AddTransformer(new LinkTableTransformer(current, actConfig));
@@ -909,9 +909,9 @@ namespace Fenbeno.Connectors.RestConnector
                 {
                     // we are getting one of the parent tables so we need to remove all linking tables.
                     // we are making a clean startup
-                    foreach (var currenttable in linkedTables)
+                    foreach (var linkedTable in linkedTables)
                     {
-                        transformer.AddTransformer(new LinkTableTransformer(currenttable, actConfig));
+                        transformer.AddTransformer(new LinkTableTransformer(linkedTable, actConfig));
                     }
                 }
             }
@@ -1002,11 +1002,11 @@ namespace Fenbeno.Connectors.RestConnector
         /// Walks a dot-separated path through nested documents; any missing key or non-document
         /// step gives null, and an empty path returns the root document.
         /// </summary>
-        private static BsonValue GetJsonValueByPath(string jsonPath, BsonDocument jtoken)
+        private static BsonValue GetJsonValueByPath(string jsonPath, BsonDocument document)
         {
             if (jsonPath == null) return null;
             var tokens = jsonPath.Split(new[] { '.' }, StringSplitOptions.RemoveEmptyEntries);
-            BsonValue retValue = jtoken;
+            BsonValue retValue = document;
             foreach (var key in tokens)
             {
                 if (retValue.BsonType != BsonType.Document)

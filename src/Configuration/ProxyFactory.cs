@@ -102,7 +102,7 @@ namespace Fenbeno.Connectors.RestConnector.Configuration
                                                     };
         }
 
-        private static bool OnlySomeProps(MethodInfo methodInfo)
+        private static bool IsInterceptedGetter(MethodInfo methodInfo)
         {
             return methodInfo.IsSpecialName &&
                    methodInfo.Name.StartsWith("get_", StringComparison.Ordinal) &&
@@ -117,7 +117,7 @@ namespace Fenbeno.Connectors.RestConnector.Configuration
             #region IInterceptorSelector Members
             public IInterceptor[] SelectInterceptors(Type type, MethodInfo method, IInterceptor[] interceptors)
             {
-                return OnlySomeProps(method) ? interceptors : new IInterceptor[] {};
+                return IsInterceptedGetter(method) ? interceptors : new IInterceptor[] {};
             }
             #endregion
         }

@@ -59,11 +59,11 @@ namespace Fenbeno.Connectors.RestConnector.Transform
 
 			var restRequestHandler = new RestRequestHandler(LinkedTableConfig(baseActionConfig, path, newTableName, dataPath), true)
 			{
-				OnNewData = (name, jtoken) =>
+				OnNewData = (name, data) =>
 				{
 					// Each non-null batch overwrites the child field, so the last batch delivered
 					// is what remains.
-					if (jtoken != null) token[newTableName] = jtoken;
+					if (data != null) token[newTableName] = data;
 					return Task.FromResult(0);
 				}
 			};

@@ -35,19 +35,19 @@ namespace Fenbeno.Connectors.RestConnector.Transform
 				// Removes the whole root field, so renaming "a.b" also drops the other fields
 				// under a.
 				docAsBsonDoc.Remove(rootFieldName);
-				var jVal = GetJsonValueByPath(key, clonedToken);
+				var fieldValue = GetJsonValueByPath(key, clonedToken);
 				// A missing path yields BSON null; mapping "a.b" to "ab" turns {a:{b:1}} into
 				// {ab:1}.
-				docAsBsonDoc[value] = jVal ?? BsonValue.Create(null);
+				docAsBsonDoc[value] = fieldValue ?? BsonValue.Create(null);
 			}
 
 			return Task.FromResult(docAsBsonDoc);
 		}
 
-		private static BsonValue GetJsonValueByPath(string jsonPath, BsonDocument jtoken)
+		private static BsonValue GetJsonValueByPath(string jsonPath, BsonDocument document)
 		{
 			var propNames = jsonPath.Split(new char[] { '.' }, StringSplitOptions.RemoveEmptyEntries);
-			BsonValue res = jtoken;
+			BsonValue res = document;
 			foreach (var currentProperty in propNames)
 			{
 				if (res.IsBsonDocument && res.AsBsonDocument.IndexOfName(currentProperty) > -1)
