@@ -303,7 +303,7 @@ namespace Fenbeno.Connectors.RestConnector
         public void Dispose()
         {
             // Repeated Dispose calls do nothing, so the database is dropped at most once.
-            if (isDisposed == true)
+            if (isDisposed)
                 return;
             CleanAll();
             this.isDisposed = true;

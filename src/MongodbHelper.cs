@@ -98,10 +98,9 @@ namespace Fenbeno.Connectors.RestConnector
             var col = OpenCollection(collectionName);
             var sort = Builders<BsonDocument>.Sort.Descending("_id");
             var project = Builders<BsonDocument>.Projection.Include("_id");
-            var qbson = new BsonDocument();
             // Sorting descending on _id with a limit of one yields the largest stored id, which
             // follows insertion order only when ids grow monotonically.
-            var result = col.Find(qbson).Project(project).Sort(sort).Limit(1).ToList();
+            var result = col.Find(new BsonDocument()).Project(project).Sort(sort).Limit(1).ToList();
             if (result == null || result.Count == 0) return null;
             // Returned as a string whatever the BSON type of _id, so callers compare text rather
             // than typed ids.

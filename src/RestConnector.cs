@@ -275,8 +275,7 @@ namespace Fenbeno.Connectors.RestConnector
 
                 var timeoutInMs = GetTimeout(connectionParameters);
 
-                var queryTimeout = connectionParameters.GetQueryTimeout();
-                RestExecutionContext.Current.QueryTimeout = queryTimeout;
+                RestExecutionContext.Current.QueryTimeout = connectionParameters.GetQueryTimeout();
 
                 RestExecutionContext.Current.IsMetadata = false;
 

@@ -254,7 +254,7 @@ namespace Fenbeno.Connectors.RestConnector
         {
             var handlers = new Dictionary<string, RestRequestHandler>();
 
-            var relatedTables = actionConfig.RelatedTables ?? new System.Collections.Generic.List<string>();
+            var relatedTables = actionConfig.RelatedTables ?? new List<string>();
             foreach (var relativeTableConfigPath in relatedTables)
             {
                 var subActionConfig = RestExecutionContext.Current?.GetActionConfig(relativeTableConfigPath);
@@ -297,10 +297,9 @@ namespace Fenbeno.Connectors.RestConnector
 
             foreach (var t in handlerPairs)
             {
-                var ht = t.task;
                 // A child is dropped when it faulted, has no more data, or when running for
                 // metadata, where one batch per child is enough.
-                if (ht.IsFaulted || !ht.Result || isMetadata)
+                if (t.task.IsFaulted || !t.task.Result || isMetadata)
                 {
                     childHandlers.Remove(t.key);
                 }
@@ -765,7 +764,7 @@ namespace Fenbeno.Connectors.RestConnector
                         var length = csv.Parser.Record.Length;
 
                         headers = new string[length];
-                        var calculatedRecord = new System.Collections.Generic.Dictionary<string, string>();
+                        var calculatedRecord = new Dictionary<string, string>();
                         for (var i = 0; i < length; i++)
                         {
                             headers[i] = $"col{i}";
@@ -786,7 +785,7 @@ namespace Fenbeno.Connectors.RestConnector
 
                 while (csv.Read())
                 {
-                    var record = new System.Collections.Generic.Dictionary<string, string>();
+                    var record = new Dictionary<string, string>();
                     // Later rows are mapped by position onto the headers, so a row with more
                     // fields than headers throws IndexOutOfRangeException.
                     for (var i = 0; i < csv.Parser.Record.Length; i++)
@@ -815,7 +814,7 @@ namespace Fenbeno.Connectors.RestConnector
 
             if (actionConfig.ValidateJsonPropertyName)
             {
-                if ((JsonConvert.DeserializeObject(xmlNodeString) as JObject) is JObject jObj)
+                if (JsonConvert.DeserializeObject(xmlNodeString) is JObject jObj)
                 {
                     JsonPropertyNameResolver.ResolveProperties(jObj);
                     xmlNodeString = jObj.ToString();

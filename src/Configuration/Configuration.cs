@@ -25,7 +25,7 @@ namespace Fenbeno.Connectors.RestConnector.Configuration
         {
             // SkipCookieExtraction, Cookies and Timeout are never overridable and always come from
             // the parent.
-            var c = new DefaultRequestConfig
+            return new DefaultRequestConfig
             {
                 Method = options.HasFlag(OverrideOptions.Method) ? self.Method : parent.Method,
                 Base = options.HasFlag(OverrideOptions.Base) && !string.IsNullOrWhiteSpace(self.Base) ? self.Base : parent.Base,
@@ -48,7 +48,6 @@ namespace Fenbeno.Connectors.RestConnector.Configuration
                 BodyXml = options.HasFlag(Body) ? self.BodyXml : parent.BodyXml,
                 BodyParameters = options.HasFlag(OverrideOptions.BodyParameters) ? self.BodyParameters : parent.BodyParameters
             };
-            return c;
         }
 
         /// <summary>
@@ -59,9 +58,8 @@ namespace Fenbeno.Connectors.RestConnector.Configuration
         private static IDictionary<TKey, TVal> MergeLeft<TKey, TVal>(this IDictionary<TKey, TVal> me, IDictionary<TKey, TVal> other)
         {
             var result = new Dictionary<TKey, TVal>();
-            var rightObject = other ?? new Dictionary<TKey, TVal>();
             // Order matters: the later dictionary's writes overwrite the earlier ones.
-            var dictionaryOrder = new List<IDictionary<TKey, TVal>> { me ?? new Dictionary<TKey, TVal>(), rightObject };
+            var dictionaryOrder = new List<IDictionary<TKey, TVal>> { me ?? new Dictionary<TKey, TVal>(), other ?? new Dictionary<TKey, TVal>() };
             foreach (var dictionary in dictionaryOrder)
             {
                 foreach (var pair in dictionary)

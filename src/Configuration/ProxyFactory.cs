@@ -45,8 +45,7 @@ namespace Fenbeno.Connectors.RestConnector.Configuration
 
         private static ProxyGenerator CreateProxyGenerator()
         {
-            ProxyFactory factory = new ProxyFactory();
-            return factory.BuildProxyGenerator();
+            return new ProxyFactory().BuildProxyGenerator();
         }
 
         private ProxyGenerator BuildProxyGenerator()

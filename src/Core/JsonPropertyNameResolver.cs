@@ -37,8 +37,7 @@ namespace Fenbeno.Connectors.RestConnector.Core
             // enumeration.
             foreach (var p in jo.Properties().ToList())
             {
-                var propType = p.Value.Type;
-                switch (propType)
+                switch (p.Value.Type)
                 {
                     case JTokenType.Object:
                         // Children are renamed before the parent property is replaced, and the

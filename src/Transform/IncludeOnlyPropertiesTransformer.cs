@@ -26,12 +26,11 @@ namespace Fenbeno.Connectors.RestConnector.Transform
 				return Task.FromResult(token);
 			}
 
-			var parentAsJObj = token.AsBsonDocument;
-			var clonedDoc = (BsonDocument)parentAsJObj.Clone();
+			var clonedDoc = (BsonDocument)token.Clone();
 
 			// Only top-level names are matched, exactly and case-sensitively; looping over the
 			// original avoids changing the collection being enumerated.
-			foreach (string key in parentAsJObj.Names)
+			foreach (string key in token.Names)
 			{
 				if (!properties.Contains(key))
 				{

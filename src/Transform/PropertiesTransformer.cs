@@ -21,10 +21,9 @@ namespace Fenbeno.Connectors.RestConnector.Transform
 				throw new ArgumentNullException(nameof(token));
 			}
 			if (token.BsonType != BsonType.Document) return Task.FromResult(token);
-			var docAsBsonDoc = token.AsBsonDocument;
 			// Values are read from this snapshot because the loop removes root fields from the
 			// live document first.
-			var clonedToken = (BsonDocument)docAsBsonDoc.Clone();
+			var clonedToken = (BsonDocument)token.Clone();
 
 			foreach (var property in propertyMap)
 			{
@@ -34,14 +33,14 @@ namespace Fenbeno.Connectors.RestConnector.Transform
 				var rootFieldName = originalProperty[0];
 				// Removes the whole root field, so renaming "a.b" also drops the other fields
 				// under a.
-				docAsBsonDoc.Remove(rootFieldName);
+				token.Remove(rootFieldName);
 				var fieldValue = GetJsonValueByPath(key, clonedToken);
 				// A missing path yields BSON null; mapping "a.b" to "ab" turns {a:{b:1}} into
 				// {ab:1}.
-				docAsBsonDoc[value] = fieldValue ?? BsonValue.Create(null);
+				token[value] = fieldValue ?? BsonValue.Create(null);
 			}
 
-			return Task.FromResult(docAsBsonDoc);
+			return Task.FromResult(token);
 		}
 
 		private static BsonValue GetJsonValueByPath(string jsonPath, BsonDocument document)
