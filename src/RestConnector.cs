@@ -7,6 +7,7 @@ using System.Data.Odbc;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
 using Newtonsoft.Json;
 using Fenbeno.Connectors.Base;
 using Fenbeno.Connectors.Base.Logging;
@@ -288,7 +289,8 @@ namespace Fenbeno.Connectors.RestConnector
                 {
                     MongodbAdapter.CleanTable(prefixedTableName);
                     var result = MongodbAdapter.FetchActionData(prefixedTableName, maxDocs);
-                    // Wait(-1) waits forever, which is what GetTimeout returns for a zero timeout.
+                    // Wait(Timeout.Infinite) waits forever, which is what GetTimeout returns for a zero
+                    // timeout.
                     if (!result.Wait(timeoutInMs))
                     {
                         throw new TimeoutException($"Timeout. Could not open connection in {timeoutInMs / 1000} seconds.");
@@ -353,15 +355,15 @@ namespace Fenbeno.Connectors.RestConnector
         }
 
         /// <summary>
-        /// Converts seconds to a Wait timeout: 0 means infinite (-1); other values are raised to at
-        /// least Settings.MinRestTimeout. For example 30 seconds, if above the minimum, becomes
-        /// 30000 ms.
+        /// Converts seconds to a Wait timeout: 0 means infinite (Timeout.Infinite); other values are
+        /// raised to at least Settings.MinRestTimeout. For example 30 seconds, if above the minimum,
+        /// becomes 30000 ms.
         /// </summary>
         private static int GetTimeout(ConnectionParameters connectionParameters)
         {
             var timeout = connectionParameters.GetTimeout();
             timeout = timeout == 0 ? 0 : Math.Max(Settings.MinRestTimeout, timeout);
-            timeout = timeout > 0 ? (int)TimeSpan.FromSeconds(timeout).TotalMilliseconds : -1;
+            timeout = timeout > 0 ? (int)TimeSpan.FromSeconds(timeout).TotalMilliseconds : Timeout.Infinite;
 
             return timeout;
         }
@@ -446,7 +448,7 @@ namespace Fenbeno.Connectors.RestConnector
                     var dateTimeValue = queryParams.ExpectedValueTimeStamp ?? DateTime.MinValue;
                     accumulativeValue =
                         string.IsNullOrEmpty(accumulativeSettings.DateTimeFormat) ? dateTimeValue.ToString(System.Globalization.CultureInfo.InvariantCulture) :
-                        accumulativeSettings.DateTimeFormat.Equals("UNIX", StringComparison.OrdinalIgnoreCase) ? ((int)dateTimeValue.Subtract(new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalSeconds).ToString() :
+                        accumulativeSettings.DateTimeFormat.Equals("UNIX", StringComparison.OrdinalIgnoreCase) ? ((int)dateTimeValue.Subtract(DateTime.UnixEpoch).TotalSeconds).ToString() :
                         dateTimeValue.ToString(accumulativeSettings.DateTimeFormat, System.Globalization.CultureInfo.InvariantCulture);
                     break;
             }
