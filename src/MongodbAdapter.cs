@@ -131,21 +131,21 @@ namespace Fenbeno.Connectors.RestConnector
             keepDatabase = true;
         }
 
-        private async Task<bool> FetchTableDataToMongoDb(ActionConfig actionConfig, RestRequestHandler next, Action<ActionConfig, BsonValue> action, CancellationToken token, int fetchSize = 0)
+        private async Task<bool> FetchTableDataToMongoDb(ActionConfig actionConfig, RestRequestHandler handler, Action<ActionConfig, BsonValue> action, CancellationToken token, int fetchSize = 0)
         {
             var name = actionConfig.Name;
             var max = fetchSize > 0 ? fetchSize : MaxDocs;
 
             // A closed handler means the source has no more rows for this table, so false is
             // returned without a request.
-            if (next != null && next.IsClosed)
+            if (handler != null && handler.IsClosed)
             {
                 return false;
             }
 
-            if (next == null)
+            if (handler == null)
             {
-                next = new RestRequestHandler(actionConfig, false)
+                handler = new RestRequestHandler(actionConfig, false)
                 {
                     OnNewDocument = async (actionName, doc) => {
                         await Mongodb.InsertOneAsync(actionName, doc);
@@ -154,10 +154,10 @@ namespace Fenbeno.Connectors.RestConnector
                 };
             }
 
-            var toReturn = await next.ExecuteActionAsync(max, token);
+            var toReturn = await handler.ExecuteActionAsync(max, token);
             // The handler is stored only after the request finishes; if it throws, no handler is
             // kept for a new table.
-            actionExecMap[name] = next;
+            actionExecMap[name] = handler;
 
             return toReturn;
         }

@@ -32,7 +32,7 @@ namespace Fenbeno.Connectors.RestConnector.RestSharpImpl
         public HttpRestSharpClient(IRequestConfig requestConfig)
         {
             client = new RestClient();
-            ConfigureRequest(requestConfig);
+            ConfigureClient(requestConfig);
             BuildRequest(requestConfig);
         }
 
@@ -56,7 +56,7 @@ namespace Fenbeno.Connectors.RestConnector.RestSharpImpl
         
         public void ConfigureHttpClient(IRequestConfig actionConfig)
         {
-            ConfigureRequest(actionConfig);
+            ConfigureClient(actionConfig);
             BuildRequest(actionConfig);
         }
 
@@ -67,13 +67,13 @@ namespace Fenbeno.Connectors.RestConnector.RestSharpImpl
         /// </summary>
         public void ConfigureHttpClient(IRequestConfig actionConfig, string nextUri)
         {
-            ConfigureRequest(actionConfig, nextUri);
+            ConfigureClient(actionConfig, nextUri);
             request = new RestRequest();
             SetTimeout(actionConfig);
             AddHeaders(actionConfig);
         }
 
-        void ConfigureRequest(IRequestConfig requestConfig, string uri = null)
+        void ConfigureClient(IRequestConfig requestConfig, string uri = null)
         {
             logger.Debug(
                 $"building a rest client : {requestConfig.Base}");

@@ -57,8 +57,8 @@ namespace Fenbeno.Connectors.RestConnector.Transform
 			{
 				// "address.street" removes street from address, while a single name removes a
 				// top-level field.
-				var key = p.Split(new char[] { '.' }, StringSplitOptions.RemoveEmptyEntries).ToList();
-				RemoveField(key, token);
+				var names = p.Split(new char[] { '.' }, StringSplitOptions.RemoveEmptyEntries).ToList();
+				RemoveField(names, token);
 			}
 
 			return Task.FromResult(token);
