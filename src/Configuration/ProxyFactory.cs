@@ -8,7 +8,7 @@ using Fenbeno.Connectors.Base.Logging;
 namespace Fenbeno.Connectors.RestConnector.Configuration
 {
     /// <summary>
-    /// Holds one process-wide proxy generator whose module scope can reuse proxy types saved in the
+    /// Holds one process-wide proxy generator whose module scope names a weak module file in the
     /// AppDomain's dynamic directory.
     /// </summary>
     public class ProxyFactory
@@ -52,30 +52,9 @@ namespace Fenbeno.Connectors.RestConnector.Configuration
         {
             // Castle's .NET build cannot load saved types into the scope, so proxy types are
             // always built afresh.
-            LoadAssemblyIntoCache();
             var generator = new ProxyGenerator(new DefaultProxyBuilder(scope));
             CreateAppDomainUnloadHook();
             return generator;
-        }
-
-        /// <summary>
-        /// Only loads the saved assembly: Castle's .NET build has no cache to load it into.
-        /// </summary>
-        private void LoadAssemblyIntoCache()
-        {
-            var temporaryDir = AppDomain.CurrentDomain.DynamicDirectory;
-
-            if (string.IsNullOrWhiteSpace(temporaryDir) || !Directory.Exists(temporaryDir))
-                return;
-
-            var path = Path.Combine(temporaryDir, weakModulePath);
-
-            if (!File.Exists(path))
-                return;
-
-            var assemblyRef = Assembly.LoadFrom(path);
-
-            if (assemblyRef == null) return;
         }
 
         private void CreateAppDomainUnloadHook()
